@@ -265,6 +265,10 @@ namespace VelvoVo
             MS_7E36= 0x7E36,
         }
 
+        public enum Enum_Support_Common_2 : ushort
+        {
+        }
+
         /// <summary>
         /// Each list is filled once, at type initialisation, from its enum. Enum.GetValues returns
         /// values sorted by unsigned magnitude, not in declaration order, so MS_1720 comes first in
