@@ -35,7 +35,7 @@ namespace VelvoVo
         /// <summary>
         /// Caption for every MessageBox, so all dialogs carry the same title as the window.
         /// </summary>
-        const string AppName = "LED Update Tool";
+        internal const string AppName = "LED Update Tool";
 
         /// <summary>
         /// Holds the executable path at index 0, followed by the arguments; the constructor
