@@ -1382,7 +1382,7 @@ namespace VelvoVo
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(result));
                     return false;
                 }
-                else if ((PID_MCU2 == (UInt16)(0x3F00)) &&  //0x3F00)
+                else if ((PID_MCU1 == (UInt16)(0x3F00)) ||  //0x3F00)
                         (PID_MCU2 == (UInt16)(0x3F00)))  //0x3F00)
                 {
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(0));
@@ -1445,11 +1445,12 @@ namespace VelvoVo
                 }
             }
 
-            // For MCU 2 the expected PID is Dict_PID[MB_Model_hex], or 0x7863 with a matching
-            // serial model; a newer bin sets the LED bit even if MCU 1 is already current.
+            // For MCU 2 the expected PID is Dict_PID[MB_Model_hex] on a board that Dict_PID lists,
+            // or 0x7863 with a matching serial model; a newer bin sets the LED bit even if MCU 1
+            // is already current.
             if (MCU_2)
             {
-                if (PID_MCU2 == Nuvoton_FW_Update.Dict_PID[MB_Model_hex] && MB_Model_hex == PID_BIN)
+                if (Nuvoton_FW_Update.Dict_PID.TryGetValue(MB_Model_hex, out ushort PID_Pair) && PID_MCU2 == PID_Pair && MB_Model_hex == PID_BIN)
                 {
                     if (Convert.ToInt32(LEDVer_bin_APROM, 16) > Convert.ToInt32(LEDVer_FW_APROM_2, 16))
                     {
