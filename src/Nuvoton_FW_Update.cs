@@ -231,7 +231,7 @@ namespace VelvoVo
             MS_B924= 0xB924,
             MS_B926= 0xB926,
             MS_B929= 0xB929,
-            MS_B931= 0x931B,
+            MS_B931= 0xB931,
             MS_905D= 0x905D,
         }
 
@@ -311,8 +311,8 @@ namespace VelvoVo
         /// </summary>
         public static event EventHandler eve;
         /// <summary>
-        /// Maps a status code to display text. Codes with no case of their own fall through to the
-        /// default text: SyncPackNumberFail (13), CheckSumFail (14) and any value outside the enum.
+        /// Maps a status code to display text. Any value outside the enum falls through to the
+        /// default text.
         /// </summary>
         public static string GetErrorString(int error)
         {
@@ -344,6 +344,10 @@ namespace VelvoVo
                     return "Send data fail.";
                 case (int)ErrorCode.ReadDataFail:
                     return "Read data fail.";
+                case (int)ErrorCode.SyncPackNumberFail:
+                    return "Sync packet number fail.";
+                case (int)ErrorCode.CheckSumFail:
+                    return "Check sum fail.";
                 default:
                     return "Unknow Error.";
             }
@@ -448,7 +452,10 @@ namespace VelvoVo
 
             // Writes the fixed CONFIG0/CONFIG1 pair, using the byte layout of LDROM_UpdateConfig,
             // before the packet sequence is synchronised.
-            LDROM_UpdateConfig(0xFF4FFB7E, 0x0001F800);
+            if (LDROM_UpdateConfig(0xFF4FFB7E, 0x0001F800) != (int)ErrorCode.Success)
+            {
+                return (int)ErrorCode.SendCommandFail;
+            }
 
             Thread.Sleep(200);
 
@@ -469,9 +476,9 @@ namespace VelvoVo
             }
 
 
-            // The counter restarts at 2 and is incremented before each send, so packets go out as
-            // 3, 5, 7, …. After each send it is incremented again to the number the reply must
-            // echo: 4, 6, 8, ….
+            // The counter restarts at 2 and is incremented before each send, so on a clean run
+            // packets go out as 3, 5, 7, …. After each send it is incremented again to the number
+            // the reply must echo: 4, 6, 8, ….
             PacketNo = 2;
             byteSendDate = new byte[65];
             byteInDate = new byte[65];
@@ -540,12 +547,14 @@ namespace VelvoVo
                 checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
                 checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
                 }
                 // The reply must echo the next packet number (sent + 1) at bytes 5–6 and the
@@ -574,12 +583,22 @@ namespace VelvoVo
                         byteSendFail = false;
 
                         // Byte 4 set to 0xFF, the value of CMD_RESEND_PACKET, marks the report as
-                        // a resend; the payload and packet-number bytes are sent as before.
+                        // a resend; the payload is sent as before, under the next packet number,
+                        // and the checksum is summed again over the changed report.
                         byteSendDate[4] = 0xFF;
+                        byteSendDate[5] = (byte)(PacketNo & 0xff);
+                        byteSendDate[6] = (byte)((PacketNo >> 8) & 0xff);
+
+                        inCheckSum = 0x00;
+                        for (int i = 0; i < byteSendDate.Length; i++)
+                        {
+                            inCheckSum = inCheckSum + byteSendDate[i];
+                        }
 
                         checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
                         if (checksum != (int)ErrorCode.Success)
                         {
+                            HID_Basic.CloseDevice(hidHandle);
                             return (int)ErrorCode.SendDataFail;
                         }
 
@@ -587,19 +606,19 @@ namespace VelvoVo
                         Thread.Sleep(1);
                         if (checksum != (int)ErrorCode.Success)
                         {
+                            HID_Basic.CloseDevice(hidHandle);
                             return (int)ErrorCode.ReadDataFail;
                         }
 
-                        // Each resend advances the expected number by one more. The resend reply
-                        // is checked at bytes 8–9 for the packet number and at bytes 4–5 for the
-                        // checksum.
+                        // The reply must echo the resend's number plus one and its checksum, at
+                        // the same bytes 5–6 and 1–2 as the first reply.
                         PacketNo = PacketNo + 1;
-                        if ((byteInDate[8] != (byte)(PacketNo & 0xff)) || (byteInDate[9] != (byte)((PacketNo >> 8) & 0xff)))
+                        if ((byteInDate[5] != (byte)(PacketNo & 0xff)) || (byteInDate[6] != (byte)((PacketNo >> 8) & 0xff)))
                         {
                             byteSendFail = true;
                         }
 
-                        if ((byteInDate[4] != (byte)(inCheckSum & 0xff)) || (byteInDate[5] != (byte)((inCheckSum >> 8) & 0xff)))
+                        if ((byteInDate[1] != (byte)(inCheckSum & 0xff)) || (byteInDate[2] != (byte)((inCheckSum >> 8) & 0xff)))
                         {
                             byteSendFail = true;
                         }
@@ -610,6 +629,7 @@ namespace VelvoVo
                 // the bootloader with part of the image written.
                 if (byteSendFail == true)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.CheckSumFail;
                 }
 
@@ -618,6 +638,7 @@ namespace VelvoVo
                 eve.Invoke(len * 100 / fileLength, null);
             }
 
+            HID_Basic.CloseDevice(hidHandle);
             return (int)ErrorCode.Success;
         }
 
@@ -654,6 +675,7 @@ namespace VelvoVo
             checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
             if (checksum != (int)ErrorCode.Success)
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
@@ -857,6 +879,7 @@ namespace VelvoVo
             checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
             if (checksum != (int)ErrorCode.Success)
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SendDataFail;
             }
 
@@ -866,6 +889,7 @@ namespace VelvoVo
             checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
             if (checksum != (int)ErrorCode.Success)
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.ReadDataFail;
             }
 
@@ -873,6 +897,7 @@ namespace VelvoVo
             // method returns SyncPackNumberFail.
             if ((byteInDate[1] != (byte)LDROM_CMD.CMD_GET_VERSION) || (byteInDate[5] != (byteSendDate[5] + 1)))
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SyncPackNumberFail;
             }
 
@@ -1059,6 +1084,7 @@ namespace VelvoVo
                 checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
                 }
 
@@ -1118,6 +1144,7 @@ namespace VelvoVo
                 checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
                 }
 
@@ -1176,6 +1203,7 @@ namespace VelvoVo
                 checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
                 }
 
@@ -1208,9 +1236,9 @@ namespace VelvoVo
         }
 
         /// <summary>
-        /// Sends the fixed table below as one feature report with length 185 through SetFeature and
-        /// returns that call's status unchanged. Nothing is read back, and the table's bytes are
-        /// sent as they stand.
+        /// Sends the fixed table below as one feature report with length 185 through SetFeature,
+        /// closes the handle and returns that call's status unchanged. Nothing is read back, and
+        /// the table's bytes are sent as they stand.
         /// </summary>
         public static int APROM_Set_LedDefaultSetting(ushort vid, ushort pid)
         {
@@ -1238,7 +1266,9 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            return HID_Basic.SetFeature(hidHandle, byteSendData, 185);
+            int checksum = HID_Basic.SetFeature(hidHandle, byteSendData, 185);
+            HID_Basic.CloseDevice(hidHandle);
+            return checksum;
         }
 
 
@@ -1477,6 +1507,7 @@ namespace VelvoVo
             checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
             if (checksum != (int)ErrorCode.Success)
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SendDataFail;
             }
 
@@ -1485,6 +1516,7 @@ namespace VelvoVo
             checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
             if (checksum != (int)ErrorCode.Success)
             {
+                HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.ReadDataFail;
             }
 
@@ -1503,11 +1535,13 @@ namespace VelvoVo
                 byteSendDate[0] = 0x02;
                 byteSendDate[4] = 0xA1;
 
-                Array.Copy(ByteConfigCheck, byteSendDate, 12);
+                // The first 12 bytes of the sequence go to the payload, from byte 12.
+                Array.Copy(ByteConfigCheck, 0, byteSendDate, 12, 12);
 
                 checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
@@ -1516,6 +1550,7 @@ namespace VelvoVo
                 checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
                 }
             }
@@ -1829,6 +1864,7 @@ namespace VelvoVo
                 checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
@@ -1864,6 +1900,13 @@ namespace VelvoVo
                             checksum = (int)ErrorCode.Success;
                             break;
                         }
+                    }
+
+                    // A chunk still unanswered after the ten resends ends the update.
+                    if (checksum != (int)ErrorCode.Success)
+                    {
+                        HID_Basic.CloseDevice(hidHandle);
+                        return (int)ErrorCode.ReadDataFail;
                     }
                 }
 
@@ -2023,6 +2066,7 @@ namespace VelvoVo
                 checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
                 if (checksum != (int)ErrorCode.Success)
                 {
+                    HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
@@ -2057,6 +2101,13 @@ namespace VelvoVo
                             checksum = (int)ErrorCode.Success;
                             break;
                         }
+                    }
+
+                    // A chunk still unanswered after the ten resends ends the update.
+                    if (checksum != (int)ErrorCode.Success)
+                    {
+                        HID_Basic.CloseDevice(hidHandle);
+                        return (int)ErrorCode.ReadDataFail;
                     }
                 }
 

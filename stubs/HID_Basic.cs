@@ -28,9 +28,16 @@ namespace PelravelHid
             public bool InIsp;
             public List<byte> Image = new List<byte>();
             public List<byte> SpiFlash = new List<byte>();
-            public byte[] Config = new byte[8];
+            /// <summary>The loader keeps two configuration words in the first 8 bytes, the ISP layout up to 16.</summary>
+            public byte[] Config = new byte[16];
             /// <summary>Length announced by the 0xA0 packet that started the image being received.</summary>
             public int ImageLength;
+            /// <summary>Bytes the last data packet added to Image, which a resend replaces.</summary>
+            public int LastReceived;
+            /// <summary>The next report arrives with its last byte inverted, as if garbled on the line.</summary>
+            public bool CorruptNext;
+            /// <summary>Reports are taken but neither acted on nor answered.</summary>
+            public bool Silent;
 
             public bool Answers(ushort vid, ushort pid)
             {
@@ -156,6 +163,17 @@ namespace PelravelHid
             }
             Device d = h.Device;
             byte[] reply = new byte[(int)length];
+            if (d.Silent)
+            {
+                h.Reply = null;
+                return 1;
+            }
+            if (d.CorruptNext)
+            {
+                buffer = (byte[])buffer.Clone();
+                buffer[buffer.Length - 1] ^= 0xFF;
+                d.CorruptNext = false;
+            }
 
             if (d.InLoader)
             {
@@ -189,7 +207,7 @@ namespace PelravelHid
             }
             else if (buffer[0] == 0x02 && d.InIsp)
             {
-                Isp(d, buffer);
+                Isp(d, buffer, reply);
             }
             else
             {
@@ -200,9 +218,16 @@ namespace PelravelHid
             return 1;
         }
 
-        /// <summary>The loader's 65-byte layout: command at byte 1, packet number at 5-6, payload from 9.</summary>
+        /// <summary>
+        /// The loader's 65-byte layout: command at byte 1, packet number at 5-6, payload from 9. 0xFF
+        /// at byte 4 marks a resend of the last packet, whose data it replaces.
+        /// </summary>
         static void Loader(Device d, byte[] request, byte[] reply)
         {
+            if (request[4] == 0xFF)
+            {
+                d.Image.RemoveRange(d.Image.Count - d.LastReceived, d.LastReceived);
+            }
             int sum = request.Sum(b => b);
             int packetNo = request[5] + (request[6] << 8) + 1;
             reply[1] = (byte)sum;
@@ -230,12 +255,14 @@ namespace PelravelHid
         }
 
         /// <summary>The ISP layout of the OLED controller: command at byte 4, payload from byte 12.</summary>
-        static void Isp(Device d, byte[] request)
+        static void Isp(Device d, byte[] request, byte[] reply)
         {
             int offset = BitConverter.ToInt32(request, 12);
             switch (request[4])
             {
                 case 0xA3: d.Image.Clear(); break;
+                case 0xA1: Array.Copy(request, 12, d.Config, 0, 12); break;
+                case 0xA2: Array.Copy(d.Config, 0, reply, 12, d.Config.Length); break;
                 case 0xAD: d.InIsp = false; break;
                 case 0xA0:
                     d.Image.Clear();
@@ -266,8 +293,8 @@ namespace PelravelHid
         /// <summary>Stores the packet's data from byte start until the announced image length is stored.</summary>
         static void Receive(Device d, byte[] request, int start)
         {
-            int count = Math.Min(d.ImageLength - d.Image.Count, request.Length - start);
-            d.Image.AddRange(request.Skip(start).Take(Math.Max(count, 0)));
+            d.LastReceived = Math.Max(Math.Min(d.ImageLength - d.Image.Count, request.Length - start), 0);
+            d.Image.AddRange(request.Skip(start).Take(d.LastReceived));
         }
     }
 }

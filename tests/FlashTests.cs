@@ -20,11 +20,13 @@ namespace VelvoVo.Tests
 
         readonly List<int> progress = new List<int>();
         readonly EventHandler onProgress;
+        /// <summary>Run after each chunk's progress report.</summary>
+        Action afterChunk = () => { };
 
         public FlashTests()
         {
             HID_Basic.Devices.Clear();
-            onProgress = (sender, e) => progress.Add((int)sender);
+            onProgress = (sender, e) => { progress.Add((int)sender); afterChunk(); };
             Nuvoton_FW_Update.eve += onProgress;
         }
 
@@ -65,6 +67,17 @@ namespace VelvoVo.Tests
         }
 
         [Fact]
+        public void LedFlashResendsAPacketWhoseReplyMismatches()
+        {
+            HID_Basic.Device mcu = AddDevice(0x7C35, 0xA1, 0x12);
+            string file = BinFile("PELRAVEL_MB_7C35_v0A05.bin", 200, out byte[] image);
+            afterChunk = () => mcu.CorruptNext = progress.Count == 1;
+
+            Assert.Equal(Success, Nuvoton_FW_Update.UpdateAPROM(file, VID, 0x7C35));
+            Assert.Equal(image, mcu.Image.ToArray());
+        }
+
+        [Fact]
         public void LedFlashOfAnMcuInItsLoaderNeedsNoJumpAndResetStartsIt()
         {
             AddDevice(0x7C35, 0xA1, 0x12, inLoader: true);
@@ -89,6 +102,26 @@ namespace VelvoVo.Tests
 
             Assert.Equal(apromData, oled.Image.ToArray());
             Assert.Equal(spiFlashData, oled.SpiFlash.ToArray());
+        }
+
+        [Fact]
+        public void OledFlashFailsWhenTheLastChunkIsNeverAnswered()
+        {
+            HID_Basic.Device oled = AddDevice(0x7C70, 0x12, 0x11);
+            string aprom = BinFile("MS7C70_OLED_v14.bin", 60, out _);
+            afterChunk = () => oled.Silent = true;
+
+            Assert.Equal((int)Nuvoton_FW_Update.ErrorCode.ReadDataFail, Nuvoton_FW_Update.Set_OLED_UpdateAPROM(aprom, VID, 0x7C70));
+        }
+
+        [Fact]
+        public void OledSetConfigWritesAMissingConfiguration()
+        {
+            HID_Basic.Device oled = AddDevice(0x7C70, 0x12, 0x11);
+
+            Assert.Equal(Success, Nuvoton_FW_Update.Set_OLED_StartISPProcess(VID, 0x7C70));
+            Assert.Equal(Success, Nuvoton_FW_Update.Set_OLED_SetConfig(VID, 0x7C70));
+            Assert.Equal(new byte[] { 0x7E, 0xEF, 0xE7, 0xFF, 0x00, 0xF0, 0x07, 0x00, 0x5A, 0x5A, 0xFF, 0xFF }, oled.Config.Take(12));
         }
 
         [Fact]
