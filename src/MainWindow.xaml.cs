@@ -69,10 +69,12 @@ namespace VelvoVo
 
         /// <summary>
         /// Address of the MCU the LED worker flashes next; the LED button sets it to MCU 1 and the
-        /// completion handler switches it to MCU 2.
+        /// completion handler switches it to MCU 2. LEDTarget_MCU1 says the target is MCU 1, which
+        /// the PID cannot tell when both MCUs share one.
         /// </summary>
         UInt16 VID_Target;
         UInt16 PID_Target;
+        bool LEDTarget_MCU1 = false;
         /// <summary>
         /// Addresses of the one or two LED controllers assigned by CheckConnect; PID 0x3F00 marks
         /// an MCU logged as LDROM, from which no version is read.
@@ -106,7 +108,8 @@ namespace VelvoVo
 
         /// <summary>
         /// Read by FWUpdateCompletedEventHanlder to pick the success or failure message; the LED
-        /// worker sets it too, so it holds the result of whichever flash ran last.
+        /// worker sets it too, so it holds the result of whichever flash ran last, for the LED
+        /// that of both MCUs.
         /// </summary>
         bool OLEDFWUpdateSuccess = true;
         bool LEDFWUpdateSuccess = true;
@@ -391,13 +394,12 @@ namespace VelvoVo
                                 OLEDresult = Nuvoton_FW_Update.Set_OLED_UpdateAPROM(Binfile_OLED, VID_MCU1, PID_MCU1);
 
                                 // The SPI-flash image is written only after the APROM image
-                                // succeeded, with pauses before and after. With result 1, the
-                                // bitwise & keeps 1 when the second call returns 1 and gives 0
-                                // when it returns 0.
+                                // succeeded, with pauses before and after, and its result
+                                // replaces the APROM one.
                                 if (IsOLED_SPIFLASH && (OLEDresult == 1))
                                 {
                                     Thread.Sleep(2000);
-                                    OLEDresult &= Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
+                                    OLEDresult = Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
                                     Thread.Sleep(4000);
                                 }
 
@@ -408,9 +410,12 @@ namespace VelvoVo
                                 }
 
                                 // Disconnect and reset are sent after every OLED attempt, before
-                                // the MCU itself is reset.
+                                // the MCU itself is reset; a failed disconnect is kept over the
+                                // reset's result.
                                 OLEDresult = Nuvoton_FW_Update.Set_OLED_CMD_Disconnect(VID_MCU1, PID_MCU1);
-                                OLEDresult &= Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                                int RESETresult = Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                                if (OLEDresult == 1)
+                                    OLEDresult = RESETresult;
 
                                 // 7A41's OLED will response Disconnect command, not response RESET command
 
@@ -526,7 +531,7 @@ namespace VelvoVo
                             else if ((PID_MCU2 == (UInt16)0x3F00)) //0x3F00 (to PELRAVEL_SerialNumber_ProductID)
                                 TextBlock_Model_MCU2.Text = "LDROM";
                             else
-                                TextBlock_Model_MCU2.Text = PID_MCU1.ToString("X");
+                                TextBlock_Model_MCU2.Text = PID_MCU2.ToString("X");
 
                             TextBlock_Ver_MCU2.Text = "v." + LEDVer_FW_APROM_2;
                         }
@@ -680,7 +685,7 @@ namespace VelvoVo
                     Thread.Sleep(50);
                 }
 
-                File.Create("T"); // PELRAVEL_7B10_BIOS_Widget 使用
+                File.Create("T").Close(); // PELRAVEL_7B10_BIOS_Widget 使用
                 // IsBusy 2 is the end marker matching the 1 written in the constructor.
                 CRegistry.SetKeyValue("", "IsBusy", 2, RegistryValueKind.DWord);
                 logW.Log_Write("//==================== End Update Tool ====================//");
@@ -738,7 +743,7 @@ namespace VelvoVo
             }
 
             Version ReleaseVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            String ToolVersion = ReleaseVersion.Major.ToString() + "." + ReleaseVersion.MajorRevision.ToString() + "." + ReleaseVersion.Minor.ToString() + "." + ReleaseVersion.MinorRevision.ToString("00");
+            String ToolVersion = ReleaseVersion.Major.ToString() + "." + ReleaseVersion.Minor.ToString() + "." + ReleaseVersion.Build.ToString() + "." + ReleaseVersion.Revision.ToString("00");
             CRegistry.SetKeyValue("", "Tool Version", ToolVersion, RegistryValueKind.String);
         }
         /// <summary>
@@ -843,6 +848,8 @@ namespace VelvoVo
             // RetryCount 2, 1 and 0, so RetryCount == 2 below means the first failure.
             while ((RetryCount--) > 0)
             {
+                // Each scan starts with no MCU, so an earlier scan's result does not carry over.
+                MCU_1 = MCU_2 = false;
                 VID_3F00_Count = HID_Basic.IsDeviceConnect_Number(0x0416, 0x3F00, 0, 0);
                 VID_0076_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x0076, 0, 0);
                 VID_780B_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x7863, 0, 0);
@@ -1018,7 +1025,7 @@ namespace VelvoVo
                     }
                     else
                     {
-                        logW.Log_Write("// CheckConnect - MCU2 : APROM Connected: " + PID_MCU1.ToString("X") + " (MCU2)");
+                        logW.Log_Write("// CheckConnect - MCU2 : APROM Connected: " + PID_MCU2.ToString("X") + " (MCU2)");
                     }
                 }
 
@@ -1298,6 +1305,8 @@ namespace VelvoVo
         private bool CheckVersion()
         {
             int result = 0;
+            // The last failed LED read, so that a later successful read does not hide it.
+            int failResult = 1;
             byte highVer = 0;
             byte lowVer = 0;
 
@@ -1346,11 +1355,15 @@ namespace VelvoVo
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref highVer, ref lowVer, VID_MCU1, PID_MCU1);
                             LEDVer_FW_APROM_1 = highVer.ToString("X") + lowVer.ToString("X");
+                            if (result != 1)
+                                failResult = result;
 
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_LDROM(ref highVer, ref lowVer, VID_MCU1, PID_MCU1);
                             // Each loader byte is prefixed with 0, so bytes 1 and 2 give "0102".
                             LDROMVer_1 = "0" + highVer.ToString("X1") + "0" + lowVer.ToString("X1");
+                            if (result != 1)
+                                failResult = result;
                         }
                         else
                         {
@@ -1364,10 +1377,14 @@ namespace VelvoVo
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref highVer, ref lowVer, VID_MCU2, PID_MCU2);
                             LEDVer_FW_APROM_2 = highVer.ToString("X") + lowVer.ToString("X");
+                            if (result != 1)
+                                failResult = result;
 
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_LDROM(ref highVer, ref lowVer, VID_MCU2, PID_MCU2);
                             LDROMVer_2 = "0" + highVer.ToString("X1") + "0" + lowVer.ToString("X1");
+                            if (result != 1)
+                                failResult = result;
                         }
                         else
                         {
@@ -1376,7 +1393,9 @@ namespace VelvoVo
                     }
                 });
 
-                // result holds only the last read made in the block above.
+                // result holds the last read made in the block above, or the last failed one.
+                if (failResult != 1)
+                    result = failResult;
                 if (result != 1)
                 {
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(result));
@@ -1560,12 +1579,13 @@ namespace VelvoVo
                 TextBlock_Ver_MCU2.Text = "v." + LEDVer_FW_APROM_2;
             }
 
-            // PID_Target still equals PID_MCU1 only after the first pass, so the worker runs once
-            // more for MCU 2, and that run's completion goes to the else branch.
-            if (MCU_2 && PID_Target == PID_MCU1)
+            // The target is MCU 1 only after the first LED pass, so the worker runs once more for
+            // MCU 2, and that run's completion goes to the else branch.
+            if (MCU_2 && LEDTarget_MCU1)
             {
                 VID_Target = VID_MCU2;
                 PID_Target = PID_MCU2;
+                LEDTarget_MCU1 = false;
                 logW.Log_Write("// FW update UI - Start update MCU_2");
 
                 ProgressBar_FWUpdate.Value = 0;
@@ -1654,8 +1674,8 @@ namespace VelvoVo
                 result = Nuvoton_FW_Update.Set_OLED_UpdateAPROM(Binfile_OLED, VID_MCU1, PID_MCU1);
                 Thread.Sleep(2000);
 
-                // 1 & 1 keeps 1 and 1 & 0 gives 0, so a failing SPI-flash write turns the result
-                // into a failure.
+                // The SPI-flash result replaces the APROM one, so a failing SPI-flash write turns
+                // the result into a failure.
                 if (IsOLED_SPIFLASH && (result == 1))
                 {
                     Dispatcher.BeginInvoke((Action)(() =>
@@ -1664,7 +1684,7 @@ namespace VelvoVo
                         TextBlock_ProgressBar.Text = "(2/2)";
                     }));
 
-                    result &= Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
+                    result = Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
                 }
 
                 // The success flag is set from the flash result before disconnect and reset
@@ -1674,7 +1694,9 @@ namespace VelvoVo
                     OLEDFWUpdateSuccess = true;
 
                     result = Nuvoton_FW_Update.Set_OLED_CMD_Disconnect(VID_MCU1, PID_MCU1);
-                    result &= Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                    int RESETresult = Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                    if (result == 1)
+                        result = RESETresult;
 
                     // 7A41's OLED will response Disconnect command, not response RESET command
                 }
@@ -1699,19 +1721,23 @@ namespace VelvoVo
         {
             int result = 0;
 
-            // Progress reaches the bar through FWUpdateEventHanlder while this call runs.
+            // Progress reaches the bar through FWUpdateEventHanlder while this call runs. The
+            // write's result is kept apart, so a failed write is shown here and only a later
+            // failure at the end.
             result = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_Target, PID_Target);
+            int APROMresult = result;
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                if (result != 1)
-                    MessageBox.Show(Nuvoton_FW_Update.GetErrorString(result), AppName);
+                if (APROMresult != 1)
+                    MessageBox.Show(Nuvoton_FW_Update.GetErrorString(APROMresult), AppName);
             }));
 
             if (result == 1)
             {
                 // The completion handler reads OLEDFWUpdateSuccess, so the LED result is stored in
-                // that flag too.
-                OLEDFWUpdateSuccess = true;
+                // that flag too; MCU 2's pass keeps a failure of MCU 1's.
+                if (LEDTarget_MCU1)
+                    OLEDFWUpdateSuccess = true;
 
                 result = Nuvoton_FW_Update.LDROM_GotoAPROM();
 
@@ -1776,7 +1802,7 @@ namespace VelvoVo
 
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                if (result != 1)
+                if (result != 1 && APROMresult == 1)
                     MessageBox.Show(Nuvoton_FW_Update.GetErrorString(result), AppName);
             }));
         }
@@ -1799,6 +1825,7 @@ namespace VelvoVo
 
                 VID_Target = VID_MCU1;
                 PID_Target = PID_MCU1;
+                LEDTarget_MCU1 = true;
 
                 FWUpdateWorker_LED.RunWorkerAsync();
             }
@@ -1862,9 +1889,18 @@ namespace VelvoVo
             }
             catch (Exception err)
             {
-                if (process != null)
+                // The flag is cleared here too, or Window_Closing would wait on it forever; Kill
+                // throws again when the script never started or has already ended.
+                JT1running = false;
+                try
                 {
-                    process.Kill();
+                    if (process != null)
+                    {
+                        process.Kill();
+                    }
+                }
+                catch (Exception)
+                {
                 }
 
                 logW.Log_Write("//                Failed : " + err);
