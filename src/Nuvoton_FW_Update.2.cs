@@ -39,6 +39,10 @@ namespace VelvoVo
 				return "Send data fail.";
 			case 12:
 				return "Read data fail.";
+			case 13:
+				return "Sync packet number fail.";
+			case 14:
+				return "Check sum fail.";
 			default:
 				return "Unknow Error.";
 			}
@@ -82,7 +86,10 @@ namespace VelvoVo
 			}
 			Thread.Sleep(200);
 			Thread.Sleep(200);
-			LDROM_UpdateConfig(4283431806U, 129024U);
+			if (LDROM_UpdateConfig(4283431806U, 129024U) != 1)
+			{
+				return (int)ErrorCode.SendCommandFail;
+			}
 			if (LDROM_Set_SyncPackno() != 1)
 			{
 				return (int)ErrorCode.SyncPackNumberFail;
@@ -131,11 +138,13 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendDataFail;
 				}
 				result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.ReadDataFail;
 				}
 				packetNumber++;
@@ -157,33 +166,44 @@ namespace VelvoVo
 					logWriter.Log_Write("// UpdateLED - Resend data: " + (retry + 1).ToString());
 					needResend = false;
 					writeBuffer[4] = (byte)LDROM_CMD.CMD_RESEND_PACKET;
+					writeBuffer[5] = (byte)(packetNumber & 0xFF);
+					writeBuffer[6] = (byte)((packetNumber >> 8) & 0xFF);
+					checkSum = 0;
+					for (int i = 0; i < writeBuffer.Length; i++)
+					{
+						checkSum += writeBuffer[i];
+					}
 					result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 					if (result != 1)
 					{
+						HID_Basic.CloseDevice(handle);
 						return (int)ErrorCode.SendDataFail;
 					}
 					result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
 					Thread.Sleep(1);
 					if (result != 1)
 					{
+						HID_Basic.CloseDevice(handle);
 						return (int)ErrorCode.ReadDataFail;
 					}
 					packetNumber++;
-					if (readBuffer[8] != (byte)(packetNumber & 0xFF) || readBuffer[9] != (byte)((packetNumber >> 8) & 0xFF))
+					if (readBuffer[5] != (byte)(packetNumber & 0xFF) || readBuffer[6] != (byte)((packetNumber >> 8) & 0xFF))
 					{
 						needResend = true;
 					}
-					if (readBuffer[4] != (byte)(checkSum & 0xFF) || readBuffer[5] != (byte)((checkSum >> 8) & 0xFF))
+					if (readBuffer[1] != (byte)(checkSum & 0xFF) || readBuffer[2] != (byte)((checkSum >> 8) & 0xFF))
 					{
 						needResend = true;
 					}
 				}
 				if (needResend)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.CheckSumFail;
 				}
 				eve(position * 100 / fileLength, null);
 			}
+			HID_Basic.CloseDevice(handle);
 			return 1;
 		}
 
@@ -202,6 +222,7 @@ namespace VelvoVo
 			result &= HID_Basic.WriteDeviceOutput(handle, buffer, (ulong)buffer.Length);
 			if (result != 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.SwitchToLDROMFail;
 			}
 			if (HID_Basic.CloseDevice(handle) != 1)
@@ -316,16 +337,19 @@ namespace VelvoVo
 			result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 			if (result != 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.SendDataFail;
 			}
 			Thread.Sleep(5);
 			result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
 			if (result != 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.ReadDataFail;
 			}
 			if (readBuffer[1] != 166 || readBuffer[5] != writeBuffer[5] + 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.SyncPackNumberFail;
 			}
 			if (HID_Basic.CloseDevice(handle) != 1)
@@ -448,6 +472,7 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendCommandFail;
 				}
 				Thread.Sleep(1);
@@ -489,6 +514,7 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendCommandFail;
 				}
 				Thread.Sleep(1);
@@ -530,6 +556,7 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendCommandFail;
 				}
 				Thread.Sleep(1);
@@ -575,6 +602,7 @@ namespace VelvoVo
 				32, 255, 0, 0, 40, 0, 255, 0, 128, 0,
 				32, 255, 0, 0, 40, 0, 255, 0, 128, 0,
 				32, 255, 0, 0, 40, 0, 255, 0, 128, 0,
+				32, 255, 0, 0, 40, 0, 255, 0, 128, 0,
 				1
 			};
 			handle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -582,7 +610,9 @@ namespace VelvoVo
 			{
 				return (int)ErrorCode.OpenDeviceFail;
 			}
-			return HID_Basic.SetFeature(handle, settings, 185UL);
+			int result = HID_Basic.SetFeature(handle, settings, 185UL);
+			HID_Basic.CloseDevice(handle);
+			return result;
 		}
 
 		public static int LDROM_UpdateConfig(uint Config0, uint Config1)
@@ -730,12 +760,14 @@ namespace VelvoVo
 			result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 			if (result != 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.SendDataFail;
 			}
 			Thread.Sleep(2000);
 			result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
 			if (result != 1)
 			{
+				HID_Basic.CloseDevice(handle);
 				return (int)ErrorCode.ReadDataFail;
 			}
 			byte[] expectedConfig = new byte[] { 126, 239, 231, 255, 0, 240, 7, 0, 90, 90, 255, 255, 207, 255, 255, 255 };
@@ -749,12 +781,14 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendDataFail;
 				}
 				Thread.Sleep(2000);
 				result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.ReadDataFail;
 				}
 			}
@@ -964,6 +998,7 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendDataFail;
 				}
 				result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
@@ -985,6 +1020,11 @@ namespace VelvoVo
 							result = 1;
 							break;
 						}
+					}
+					if (result != 1)
+					{
+						HID_Basic.CloseDevice(handle);
+						return (int)ErrorCode.ReadDataFail;
 					}
 				}
 				eve(position * 100 / fileLength, null);
@@ -1073,6 +1113,7 @@ namespace VelvoVo
 				result &= HID_Basic.WriteDeviceOutput(handle, writeBuffer, (ulong)writeBuffer.Length);
 				if (result != 1)
 				{
+					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.SendDataFail;
 				}
 				result &= HID_Basic.ReadDeviceInput(handle, readBuffer, (ulong)readBuffer.Length);
@@ -1094,6 +1135,11 @@ namespace VelvoVo
 							result = 1;
 							break;
 						}
+					}
+					if (result != 1)
+					{
+						HID_Basic.CloseDevice(handle);
+						return (int)ErrorCode.ReadDataFail;
 					}
 				}
 				eve(position * 100 / fileLength, null);
