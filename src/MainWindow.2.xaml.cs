@@ -31,6 +31,7 @@ namespace VelvoVo
 
         private ushort VID_Target;
         private ushort PID_Target;
+        private bool LEDTarget_MCU1;
         private ushort VID_MCU1;
         private ushort PID_MCU1;
         private ushort VID_MCU2;
@@ -222,7 +223,7 @@ namespace VelvoVo
                                 if (IsOLED_SPIFLASH && ret == (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                                 {
                                     Thread.Sleep(2000);
-                                    ret &= Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
+                                    ret = Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
                                     Thread.Sleep(4000);
                                 }
                                 //check
@@ -234,7 +235,11 @@ namespace VelvoVo
 
                                 //Exit
                                 ret = Nuvoton_FW_Update.Set_OLED_CMD_Disconnect(VID_MCU1, PID_MCU1);
-                                ret &= Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                                int resetRet = Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                                if (ret == (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                                {
+                                    ret = resetRet;
+                                }
                                 if (ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                                 {
                                     OLEDFWUpdateSuccess = false;
@@ -252,7 +257,8 @@ namespace VelvoVo
                                 Thread.Sleep(3000);
                             }
                         }
-                        else if (IsLED_Bin)
+                        else if (IsLED_Bin && (Updatable == (int)Enum_Updatable.UpdateLED ||
+                                 Updatable == (int)Enum_Updatable.UpdateLEDAndOLED))
                         {
                             int ret = 0;
                             logW.Log_Write("// UpdateLED - Update MCU_1");
@@ -324,7 +330,7 @@ namespace VelvoVo
                             }
                             else
                             {
-                                TextBlock_Model_MCU2.Text = PID_MCU1.ToString("X");
+                                TextBlock_Model_MCU2.Text = PID_MCU2.ToString("X");
                             }
 
                             TextBlock_Ver_MCU2.Text = "v." + LEDVer_FW_APROM_2;
@@ -433,7 +439,7 @@ namespace VelvoVo
             {
                 Thread.Sleep(50);
             }
-            File.Create("T");
+            File.Create("T").Close();
             CRegistry.SetKeyValue("", "IsBusy", 2, RegistryValueKind.DWord);
             logW.Log_Write("//==================== End Update Tool ====================//");
         }
@@ -470,7 +476,7 @@ namespace VelvoVo
                 #endregion
             }
             Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string APVersion = ver.Major.ToString() + "." + ver.MajorRevision.ToString() + "." + ver.Minor.ToString() + "." + ver.MinorRevision.ToString("00");
+            string APVersion = ver.Major.ToString() + "." + ver.Minor.ToString() + "." + ver.Build.ToString() + "." + ver.Revision.ToString("00");
             CRegistry.SetKeyValue("", "Tool Version", APVersion, RegistryValueKind.String);
         }
         /// <summary>
@@ -744,7 +750,7 @@ namespace VelvoVo
                     }
                     else
                     {
-                        logW.Log_Write("// CheckConnect - MCU2 : APROM Connected: " + PID_MCU1.ToString("X") + " (MCU2)");
+                        logW.Log_Write("// CheckConnect - MCU2 : APROM Connected: " + PID_MCU2.ToString("X") + " (MCU2)");
                     }
                 }
                 #endregion
@@ -974,6 +980,7 @@ namespace VelvoVo
         private bool CheckVersion()
         {
             int Ret = 0;
+            int failRet = 1;
             byte VerH = 0;
             byte VerL = 0;
 
@@ -1015,10 +1022,18 @@ namespace VelvoVo
                             VerL = VerH = 0;
                             Ret = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref VerH, ref VerL, VID_MCU1, PID_MCU1);
                             LEDVer_FW_APROM_1 = VerH.ToString("X") + VerL.ToString("X");
+                            if (Ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                            {
+                                failRet = Ret;
+                            }
 
                             VerL = VerH = 0;
                             Ret = Nuvoton_FW_Update.APROM_Get_FwVersion_LDROM(ref VerH, ref VerL, VID_MCU1, PID_MCU1);
                             LDROMVer_1 = "0" + VerH.ToString("X1") + "0" + VerL.ToString("X1");
+                            if (Ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                            {
+                                failRet = Ret;
+                            }
                         }
                         else
                         {
@@ -1033,10 +1048,18 @@ namespace VelvoVo
                             VerL = VerH = 0;
                             Ret = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref VerH, ref VerL, VID_MCU2, PID_MCU2);
                             LEDVer_FW_APROM_2 = VerH.ToString("X") + VerL.ToString("X");
+                            if (Ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                            {
+                                failRet = Ret;
+                            }
 
                             VerL = VerH = 0;
                             Ret = Nuvoton_FW_Update.APROM_Get_FwVersion_LDROM(ref VerH, ref VerL, VID_MCU2, PID_MCU2);
                             LDROMVer_2 = "0" + VerH.ToString("X1") + "0" + VerL.ToString("X1");
+                            if (Ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                            {
+                                failRet = Ret;
+                            }
                         }
                         else
                         {
@@ -1045,6 +1068,10 @@ namespace VelvoVo
                     }
                 });
 
+                if (failRet != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                {
+                    Ret = failRet;
+                }
                 if (Ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                 {
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(Ret));
@@ -1108,7 +1135,7 @@ namespace VelvoVo
             if (MCU_2)
             {
                 //For MCU_2
-                if (PID_MCU2 == Nuvoton_FW_Update.Dict_PID[PID_BIN] && MB_Model_hex == PID_BIN)
+                if (Nuvoton_FW_Update.Dict_PID.TryGetValue(PID_BIN, out ushort PID_Pair) && PID_MCU2 == PID_Pair && MB_Model_hex == PID_BIN)
                 {
                     if (Convert.ToInt32(LEDVer_bin_APROM, 16) > Convert.ToInt32(LEDVer_FW_APROM_2, 16))
                     {
@@ -1191,10 +1218,11 @@ namespace VelvoVo
                 TextBlock_Ver_MCU2.Text = "v." + LEDVer_FW_APROM_2;
             }
 
-            if (MCU_2 && PID_Target == PID_MCU1)
+            if (MCU_2 && LEDTarget_MCU1)
             {
                 VID_Target = VID_MCU2;
                 PID_Target = PID_MCU2;
+                LEDTarget_MCU1 = false;
                 logW.Log_Write("// FW update UI - Start update MCU_2");
                 ProgressBar_FWUpdate.Value = 0;
                 ProgressBar_Count = 0;
@@ -1260,13 +1288,17 @@ namespace VelvoVo
                 {
                     Dispatcher.BeginInvoke(new Action(() => ProgressBar_FWUpdate.Value = 0));
                     Dispatcher.BeginInvoke(new Action(() => TextBlock_ProgressBar.Text = "(2/2)"));
-                    ret &= Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
+                    ret = Nuvoton_FW_Update.Set_OLED_UpdateSPIFLASH(Binfile_OLED_SPIFLASH, VID_MCU1, PID_MCU1);
                 }
                 if (ret == (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                 {
                     OLEDFWUpdateSuccess = true;
                     ret = Nuvoton_FW_Update.Set_OLED_CMD_Disconnect(VID_MCU1, PID_MCU1);
-                    ret &= Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                    int resetRet = Nuvoton_FW_Update.Set_OLED_CMD_RESET(VID_MCU1, PID_MCU1);
+                    if (ret == (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                    {
+                        ret = resetRet;
+                    }
                 }
                 else
                 {
@@ -1286,11 +1318,12 @@ namespace VelvoVo
             int ret = 0;
 
             ret = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_Target, PID_Target);
+            int apromRet = ret;
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                if (apromRet != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                 {
-                    MessageBox.Show(Nuvoton_FW_Update.GetErrorString(ret), AppName);
+                    MessageBox.Show(Nuvoton_FW_Update.GetErrorString(apromRet), AppName);
                 }
             }));
 
@@ -1352,7 +1385,8 @@ namespace VelvoVo
 
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
+                if (ret != (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS &&
+                    apromRet == (int)Nuvoton_FW_Update.HIDReturn.HID_RET_SUCCESS)
                 {
                     MessageBox.Show(Nuvoton_FW_Update.GetErrorString(ret), AppName);
                 }
@@ -1370,6 +1404,7 @@ namespace VelvoVo
                 ProgressBar_Count = 0;
                 VID_Target = VID_MCU1;
                 PID_Target = PID_MCU1;
+                LEDTarget_MCU1 = true;
                 FWUpdateWorker_LED.RunWorkerAsync();
             }
             else
