@@ -373,35 +373,35 @@ namespace VelvoVo
             // that.
             IntPtr hidHandle = IntPtr.Zero;
 
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             int fileLength = 0;
             // Replaced by the array that ReadBytes returns, so this 128 KiB allocation does not
             // limit the file size.
             byte[] fileData = new byte[1024 * 128];
-            byte[] byteSendDate = new byte[65];
-            byte[] byteInDate = new byte[65];
+            byte[] byteSendData = new byte[65];
+            byte[] byteInData = new byte[65];
             int PacketNo = 2;
 
             try
             {
                 //讀取檔案中的Byte Array
-                FileStream fileSream = File.Open(fileName, FileMode.Open, FileAccess.Read);
-                BinaryReader r = new BinaryReader(fileSream);
+                FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read);
+                BinaryReader r = new BinaryReader(fileStream);
                 // Convert.ToInt32 throws OverflowException for files of 2 GiB or more, and the
                 // catch below turns that into GetBinFileFail.
-                fileLength = Convert.ToInt32(fileSream.Length);
+                fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileSream.Length));
+                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
 
                 r.Close();
-                fileSream.Close();
+                fileStream.Close();
             }
             catch (Exception e)
             {
                 // Any exception while opening or reading the file, such as a missing path or a
                 // locked file, is reported as GetBinFileFail.
-                checksum = (int)ErrorCode.GetBinFileFail;
-                return checksum;
+                result = (int)ErrorCode.GetBinFileFail;
+                return result;
             }
 
             // ReadBytes can return fewer bytes than requested if the stream ends early; a short
@@ -480,8 +480,8 @@ namespace VelvoVo
             // packets go out as 3, 5, 7, …. After each send it is incremented again to the number
             // the reply must echo: 4, 6, 8, ….
             PacketNo = 2;
-            byteSendDate = new byte[65];
-            byteInDate = new byte[65];
+            byteSendData = new byte[65];
+            byteInData = new byte[65];
             // Each pass builds and sends one report. len advances only by the bytes actually
             // copied, so the loop ends exactly at fileLength, and an empty file sends no packets.
             for (int len = 0; len < fileLength;)
@@ -489,7 +489,7 @@ namespace VelvoVo
                 // Set by either echo check below and cleared at the start of each resend, so it
                 // always reflects the most recent reply.
                 bool byteSendFail = false;
-                Array.Clear(byteSendDate, 0, byteSendDate.Length);
+                Array.Clear(byteSendData, 0, byteSendData.Length);
 
                 // Payload capacity is 56 bytes (bytes 9–64). Example: a 100-byte file sends 48
                 // bytes in the first report and 52 in the second.
@@ -508,51 +508,51 @@ namespace VelvoVo
                 {
                     length = length - 8;
 
-                    byteSendDate[1] = (byte)LDROM_CMD.CMD_UPDATE_APROM;
+                    byteSendData[1] = (byte)LDROM_CMD.CMD_UPDATE_APROM;
 
                     // Little-endian length: fileLength 0x0001A2B4 is written to bytes 13–16 as B4
                     // A2 01 00.
-                    byteSendDate[5 + 8] = (byte)((fileLength >> 0) & 0x000000ff);
-                    byteSendDate[6 + 8] = (byte)((fileLength & 0x0000ff00) >> 8);
-                    byteSendDate[7 + 8] = (byte)((fileLength & 0x00ff0000) >> 16);
-                    byteSendDate[8 + 8] = (byte)((fileLength & 0xff000000) >> 24);
+                    byteSendData[5 + 8] = (byte)((fileLength >> 0) & 0x000000ff);
+                    byteSendData[6 + 8] = (byte)((fileLength & 0x0000ff00) >> 8);
+                    byteSendData[7 + 8] = (byte)((fileLength & 0x00ff0000) >> 16);
+                    byteSendData[8 + 8] = (byte)((fileLength & 0xff000000) >> 24);
 
-                    Array.Copy(fileData, len, byteSendDate, (5 + 8 + 4), length);
+                    Array.Copy(fileData, len, byteSendData, (5 + 8 + 4), length);
                 }
                 else
                 {
                     // Continuation data fills bytes 9–64, since 9 + 56 = 65, the report's full
                     // length.
-                    Array.Copy(fileData, len, byteSendDate, (1 + 8), length);
+                    Array.Copy(fileData, len, byteSendData, (1 + 8), length);
                 }
                 len = len + length;
 
                 PacketNo = PacketNo + 1;
                 // Packet number low byte goes to byte 5 and high byte to byte 6; 259 (0x0103) is
                 // written as 03 01.
-                byteSendDate[5] = (byte)(PacketNo & 0xff);
-                byteSendDate[6] = (byte)((PacketNo >> 8) & 0xff);
+                byteSendData[5] = (byte)(PacketNo & 0xff);
+                byteSendData[6] = (byte)((PacketNo >> 8) & 0xff);
 
                 // Additive checksum over all 65 bytes, report ID included. Only its low 16 bits
                 // are compared with reply bytes 1–2: a sum of 0x1234A must come back as 4A at byte
                 // 1 and 23 at byte 2.
                 int inCheckSum = 0x00;
-                for (int i = 0; i < byteSendDate.Length; i++)
+                for (int i = 0; i < byteSendData.Length; i++)
                 {
-                    inCheckSum = inCheckSum + byteSendDate[i];
+                    inCheckSum = inCheckSum + byteSendData[i];
                 }
 
                 // A write followed by a blocking read on the same handle. If either transfer
                 // fails, the whole update ends at once without a resend.
-                checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-                if (checksum != (int)ErrorCode.Success)
+                result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
-                checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
-                if (checksum != (int)ErrorCode.Success)
+                result = result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
@@ -560,12 +560,12 @@ namespace VelvoVo
                 // The reply must echo the next packet number (sent + 1) at bytes 5–6 and the
                 // checksum at bytes 1–2. A mismatch in either marks the packet for resending.
                 PacketNo = PacketNo + 1;
-                if ((byteInDate[5] != (byte)(PacketNo & 0xff)) || (byteInDate[6] != (byte)((PacketNo >> 8) & 0xff)))
+                if ((byteInData[5] != (byte)(PacketNo & 0xff)) || (byteInData[6] != (byte)((PacketNo >> 8) & 0xff)))
                 {
                     byteSendFail = true;
                 }
 
-                if ((byteInDate[1] != (byte)(inCheckSum & 0xff)) || (byteInDate[2] != (byte)((inCheckSum >> 8) & 0xff)))
+                if ((byteInData[1] != (byte)(inCheckSum & 0xff)) || (byteInData[2] != (byte)((inCheckSum >> 8) & 0xff)))
                 {
                     byteSendFail = true;
                 }
@@ -585,26 +585,26 @@ namespace VelvoVo
                         // Byte 4 set to 0xFF, the value of CMD_RESEND_PACKET, marks the report as
                         // a resend; the payload is sent as before, under the next packet number,
                         // and the checksum is summed again over the changed report.
-                        byteSendDate[4] = 0xFF;
-                        byteSendDate[5] = (byte)(PacketNo & 0xff);
-                        byteSendDate[6] = (byte)((PacketNo >> 8) & 0xff);
+                        byteSendData[4] = 0xFF;
+                        byteSendData[5] = (byte)(PacketNo & 0xff);
+                        byteSendData[6] = (byte)((PacketNo >> 8) & 0xff);
 
                         inCheckSum = 0x00;
-                        for (int i = 0; i < byteSendDate.Length; i++)
+                        for (int i = 0; i < byteSendData.Length; i++)
                         {
-                            inCheckSum = inCheckSum + byteSendDate[i];
+                            inCheckSum = inCheckSum + byteSendData[i];
                         }
 
-                        checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-                        if (checksum != (int)ErrorCode.Success)
+                        result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+                        if (result != (int)ErrorCode.Success)
                         {
                             HID_Basic.CloseDevice(hidHandle);
                             return (int)ErrorCode.SendDataFail;
                         }
 
-                        checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
+                        result = result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
                         Thread.Sleep(1);
-                        if (checksum != (int)ErrorCode.Success)
+                        if (result != (int)ErrorCode.Success)
                         {
                             HID_Basic.CloseDevice(hidHandle);
                             return (int)ErrorCode.ReadDataFail;
@@ -613,12 +613,12 @@ namespace VelvoVo
                         // The reply must echo the resend's number plus one and its checksum, at
                         // the same bytes 5–6 and 1–2 as the first reply.
                         PacketNo = PacketNo + 1;
-                        if ((byteInDate[5] != (byte)(PacketNo & 0xff)) || (byteInDate[6] != (byte)((PacketNo >> 8) & 0xff)))
+                        if ((byteInData[5] != (byte)(PacketNo & 0xff)) || (byteInData[6] != (byte)((PacketNo >> 8) & 0xff)))
                         {
                             byteSendFail = true;
                         }
 
-                        if ((byteInDate[1] != (byte)(inCheckSum & 0xff)) || (byteInDate[2] != (byte)((inCheckSum >> 8) & 0xff)))
+                        if ((byteInData[1] != (byte)(inCheckSum & 0xff)) || (byteInData[2] != (byte)((inCheckSum >> 8) & 0xff)))
                         {
                             byteSendFail = true;
                         }
@@ -655,7 +655,7 @@ namespace VelvoVo
             // Asks the running application to jump to its bootloader. It sends a 64-byte report
             // with report ID 1 and 0xA0 at byte 1, and nothing is read back. This method does not
             // wait for the switch; UpdateAPROM polls for the bootloader PID afterwards.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -667,13 +667,13 @@ namespace VelvoVo
 
             // Application-side reports are 64 bytes with the report ID in byte 0, one byte shorter
             // than the bootloader's 65-byte reports.
-            Byte[] byteSendDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
 
-            byteSendDate[0] = 0x01;
-            byteSendDate[1] = 0xA0;
+            byteSendData[0] = 0x01;
+            byteSendData[1] = 0xA0;
 
-            checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SwitchToLDROMFail;
@@ -696,7 +696,7 @@ namespace VelvoVo
         {
             // Tells the bootloader to start the application with CMD_RUN_APROM. It is write only,
             // and failures are reported as SwitchToAPROMFail.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
@@ -705,13 +705,13 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_RUN_APROM;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_RUN_APROM;
 
-            checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToAPROMFail;
             }
@@ -742,7 +742,7 @@ namespace VelvoVo
             // Sends CMD_ERASE_ALL to the bootloader and waits for a reply. The reply is read into
             // the same buffer, and only whether the read succeeded is checked, not the reply's
             // content. Both transfer failures are reported as SwitchToLDROMFail.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
@@ -751,15 +751,15 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_ERASE_ALL;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_ERASE_ALL;
 
             // Write
-            byteSendDate[5] =  0x00;
-            checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            byteSendData[5] =  0x00;
+            result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
@@ -767,8 +767,8 @@ namespace VelvoVo
             // Short pauses between the write and the read, and again before closing the handle.
             Thread.Sleep(1);
             // Read
-            checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.ReadDeviceInput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
@@ -801,7 +801,7 @@ namespace VelvoVo
             // payload byte of the reply, byte 9 in the 65-byte layout. Version_LDROM is assigned
             // only after both transfers succeed, so on any failure the caller's value is
             // unchanged.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
@@ -810,28 +810,28 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_GET_VERSION;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_GET_VERSION;
 
             // Write
-            byteSendDate[5] = 0x00;
-            checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            byteSendData[5] = 0x00;
+            result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
             // Read
-            checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.ReadDeviceInput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
 
-            Version_LDROM = byteSendDate[9];
+            Version_LDROM = byteSendData[9];
 
             if (HID_Basic.CloseDevice(hidHandle) != (int)ErrorCode.Success)
             {
@@ -857,7 +857,7 @@ namespace VelvoVo
         {
             // Synchronises packet numbering before a stream. It sends CMD_SYNC_PACKNO with packet
             // number 1 at byte 5 and 1 as the first payload byte at byte 9.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
@@ -866,18 +866,18 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
-            Byte[] byteInDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
+            Byte[] byteInData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_SYNC_PACKNO;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_SYNC_PACKNO;
 
             // Write
-            byteSendDate[5] = 0x01;
-            byteSendDate[9] = 0x01;
+            byteSendData[5] = 0x01;
+            byteSendData[9] = 0x01;
 
-            checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SendDataFail;
@@ -886,8 +886,8 @@ namespace VelvoVo
             // 5 ms pause before reading the reply.
             Thread.Sleep(5);
             // Read
-            checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
-            if (checksum != (int)ErrorCode.Success)
+            result = result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
+            if (result != (int)ErrorCode.Success)
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.ReadDataFail;
@@ -895,7 +895,7 @@ namespace VelvoVo
 
             // The reply's packet number at byte 5 must be 2, one more than the number sent, or the
             // method returns SyncPackNumberFail.
-            if ((byteInDate[1] != (byte)LDROM_CMD.CMD_GET_VERSION) || (byteInDate[5] != (byteSendDate[5] + 1)))
+            if ((byteInData[1] != (byte)LDROM_CMD.CMD_GET_VERSION) || (byteInData[5] != (byteSendData[5] + 1)))
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SyncPackNumberFail;
@@ -928,7 +928,7 @@ namespace VelvoVo
             // bootloader gets CMD_RESET in a 65-byte report. Neither path reads a reply, and with
             // neither device present the method returns DeviceIsNotOpen. IsDeviceConnect must
             // return exactly 1 here, whereas UpdateAPROM accepts any positive value.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             if (HID_Basic.IsDeviceConnect(vid, pid, 0, 0) == 1)
@@ -939,17 +939,17 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                Byte[] byteSendDate = new Byte[64];
+                Byte[] byteSendData = new Byte[64];
 
-                byteSendDate[0] = 0x01;
-                byteSendDate[1] = 0xD0;
+                byteSendData[0] = 0x01;
+                byteSendData[1] = 0xD0;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
 
                 // The handle is closed before the status is checked, so it is released whether the
                 // write succeeded or not.
                 HID_Basic.CloseDevice(hidHandle);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.SendCommandFail;
                 }
@@ -962,15 +962,15 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                Byte[] byteSendDate = new Byte[65];
+                Byte[] byteSendData = new Byte[65];
 
-                byteSendDate[0] = 0x00;
-                byteSendDate[1] = (byte)LDROM_CMD.CMD_RESET;
+                byteSendData[0] = 0x00;
+                byteSendData[1] = (byte)LDROM_CMD.CMD_RESET;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
 
                 HID_Basic.CloseDevice(hidHandle);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.SendCommandFail;
                 }
@@ -980,9 +980,9 @@ namespace VelvoVo
                 return (int)ErrorCode.DeviceIsNotOpen;
             }
 
-            // Reached only with checksum equal to Success, because each branch has already
+            // Reached only with result equal to Success, because each branch has already
             // returned on failure.
-            if (checksum == (int)ErrorCode.Success)
+            if (result == (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.Success;
             }
@@ -1000,10 +1000,10 @@ namespace VelvoVo
         /// </summary>
         public static int APROM_Get_FwVersion_APROM(ref byte highVersion, ref byte lowVersion, ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteRecDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteRecData = new Byte[64];
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -1016,11 +1016,11 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                byteSendDate[0] = 0x01;
-                byteSendDate[1] = 0xB0;
+                byteSendData[0] = 0x01;
+                byteSendData[1] = 0xB0;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
@@ -1028,18 +1028,18 @@ namespace VelvoVo
 
                 Thread.Sleep(1);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteRecDate, (ulong)byteRecDate.Length));
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteRecData, (ulong)byteRecData.Length));
 
                 // The 100 ms pause comes after the read and before its result is checked.
                 Thread.Sleep(100);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
                 }
 
-                highVersion = (byte)(byteRecDate[2] >> 4);
-                lowVersion = (byte)(byteRecDate[2] & 0x0f);
+                highVersion = (byte)(byteRecData[2] >> 4);
+                lowVersion = (byte)(byteRecData[2] & 0x0f);
             }
             else
             {
@@ -1048,7 +1048,7 @@ namespace VelvoVo
             }
 
             HID_Basic.CloseDevice(hidHandle);
-            if (checksum == (int)ErrorCode.Success)
+            if (result == (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.Success;
             }
@@ -1063,10 +1063,10 @@ namespace VelvoVo
         /// </summary>
         public static int APROM_Get_FwVersion_LDROM(ref byte highVersion, ref byte lowVersion, ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteRecDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteRecData = new Byte[64];
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -1078,11 +1078,11 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                byteSendDate[0] = 0x01;
-                byteSendDate[1] = 0xB6;
+                byteSendData[0] = 0x01;
+                byteSendData[1] = 0xB6;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
@@ -1090,23 +1090,23 @@ namespace VelvoVo
 
                 Thread.Sleep(1);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteRecDate, (ulong)byteRecDate.Length));
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteRecData, (ulong)byteRecData.Length));
 
                 HID_Basic.CloseDevice(hidHandle);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.ReadDataFail;
                 }
 
-                highVersion = (byte)(byteRecDate[2] >> 4);
-                lowVersion = (byte)(byteRecDate[2] & 0x0f);
+                highVersion = (byte)(byteRecData[2] >> 4);
+                lowVersion = (byte)(byteRecData[2] & 0x0f);
             }
             else
             {
                 return (int)ErrorCode.DeviceIsNotOpen;
             }
 
-            if (checksum == (int)ErrorCode.Success)
+            if (result == (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.Success;
             }
@@ -1123,10 +1123,10 @@ namespace VelvoVo
         /// </summary>
         public static int APROM_Get_FwCheckSum_APROM(ref byte highCheckSum, ref byte lowCheckSum, ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteReceDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteRecData = new Byte[64];
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -1138,11 +1138,11 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                byteSendDate[0] = 0x01;
-                byteSendDate[1] = 0xB4;
+                byteSendData[0] = 0x01;
+                byteSendData[1] = 0xB4;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
@@ -1150,23 +1150,23 @@ namespace VelvoVo
 
                 Thread.Sleep(1);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteReceDate, (ulong)byteReceDate.Length));
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteRecData, (ulong)byteRecData.Length));
 
                 HID_Basic.CloseDevice(hidHandle);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.ReadDataFail;
                 }
 
-                highCheckSum = byteReceDate[8];
-                lowCheckSum = byteReceDate[9];
+                highCheckSum = byteRecData[8];
+                lowCheckSum = byteRecData[9];
             }
             else
             {
                 return (int)ErrorCode.DeviceIsNotOpen;
             }
 
-            if (checksum == (int)ErrorCode.Success)
+            if (result == (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.Success;
             }
@@ -1182,10 +1182,10 @@ namespace VelvoVo
         /// </summary>
         public static int APROM_Get_FwCheckSum_LDROM(ref byte highCheckSum, ref byte lowCheckSum, ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteReceDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteRecData = new Byte[64];
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -1197,11 +1197,11 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                byteSendDate[0] = 0x01;
-                byteSendDate[1] = 0xB8;
+                byteSendData[0] = 0x01;
+                byteSendData[1] = 0xB8;
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendCommandFail;
@@ -1209,23 +1209,23 @@ namespace VelvoVo
 
                 Thread.Sleep(1);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteReceDate, (ulong)byteReceDate.Length));
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteRecData, (ulong)byteRecData.Length));
 
                 HID_Basic.CloseDevice(hidHandle);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.ReadDataFail;
                 }
 
-                highCheckSum = byteReceDate[8];
-                lowCheckSum = byteReceDate[9];
+                highCheckSum = byteRecData[8];
+                lowCheckSum = byteRecData[9];
             }
             else
             {
                 return (int)ErrorCode.DeviceIsNotOpen;
             }
 
-            if (checksum == (int)ErrorCode.Success)
+            if (result == (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.Success;
             }
@@ -1266,9 +1266,9 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            int checksum = HID_Basic.SetFeature(hidHandle, byteSendData, 185);
+            int result = HID_Basic.SetFeature(hidHandle, byteSendData, 185);
             HID_Basic.CloseDevice(hidHandle);
-            return checksum;
+            return result;
         }
 
 
@@ -1290,7 +1290,7 @@ namespace VelvoVo
             // little-endian, Config0 in bytes 9–12 and Config1 in bytes 13–16, so 0x12345678 is
             // written as 78 56 34 12. The reply is read into the send buffer, and only whether the
             // read succeeded is checked.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             IntPtr hidHandle = IntPtr.Zero;
 
             hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
@@ -1299,32 +1299,32 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_UPDATE_CONFIG;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_UPDATE_CONFIG;
 
             // Convert.ToByte cannot overflow here because each value is masked to 0–255 first.
-            byteSendDate[8 + 1] = Convert.ToByte(Config0 & 0xFF);
-            byteSendDate[9 + 1] = Convert.ToByte((Config0 >> 8) & 0xFF);
-            byteSendDate[10 + 1] = Convert.ToByte((Config0 >> 16) & 0xFF);
-            byteSendDate[11 + 1] = Convert.ToByte((Config0 >> 24) & 0xFF);
+            byteSendData[8 + 1] = Convert.ToByte(Config0 & 0xFF);
+            byteSendData[9 + 1] = Convert.ToByte((Config0 >> 8) & 0xFF);
+            byteSendData[10 + 1] = Convert.ToByte((Config0 >> 16) & 0xFF);
+            byteSendData[11 + 1] = Convert.ToByte((Config0 >> 24) & 0xFF);
 
-            byteSendDate[12 + 1] = Convert.ToByte(Config1 & 0xFF);
-            byteSendDate[13 + 1] = Convert.ToByte((Config1 >> 8) & 0xFF);
-            byteSendDate[14 + 1] = Convert.ToByte((Config1 >> 16) & 0xFF);
-            byteSendDate[15 + 1] = Convert.ToByte((Config1 >> 24) & 0xFF);
+            byteSendData[12 + 1] = Convert.ToByte(Config1 & 0xFF);
+            byteSendData[13 + 1] = Convert.ToByte((Config1 >> 8) & 0xFF);
+            byteSendData[14 + 1] = Convert.ToByte((Config1 >> 16) & 0xFF);
+            byteSendData[15 + 1] = Convert.ToByte((Config1 >> 24) & 0xFF);
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
 
-            if (checksum != (int)ErrorCode.Success)
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteSendData, (ulong)byteSendData.Length));
 
-            if (checksum != (int)ErrorCode.Success)
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
@@ -1356,7 +1356,7 @@ namespace VelvoVo
             // 0 first, so the out parameters hold 0 on every early return. The words are rebuilt
             // from the same offsets LDROM_UpdateConfig writes, so values round-trip through one
             // byte layout.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             Config0 = 0;
             Config1 = 0;
 
@@ -1368,28 +1368,28 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[65];
+            Byte[] byteSendData = new Byte[65];
 
-            byteSendDate[0] = 0x00;
-            byteSendDate[1] = (byte)LDROM_CMD.CMD_READ_CONFIG;
+            byteSendData[0] = 0x00;
+            byteSendData[1] = (byte)LDROM_CMD.CMD_READ_CONFIG;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
 
-            if (checksum != (int)ErrorCode.Success)
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
 
             // Little-endian reassembly: bytes 78 56 34 12 at offsets 9–12 give Config0 =
             // 0x12345678.
-            Config0 = (uint)byteSendDate[8 + 1] + (((uint)byteSendDate[9 + 1]) << 8) + (((uint)byteSendDate[10 + 1]) << 16) + (((uint)byteSendDate[11 + 1]) << 24);
-            Config1 = (uint)byteSendDate[12 + 1] + (((uint)byteSendDate[13 + 1]) << 8) + (((uint)byteSendDate[14 + 1]) << 16) + (((uint)byteSendDate[15 + 1]) << 24);
+            Config0 = (uint)byteSendData[8 + 1] + (((uint)byteSendData[9 + 1]) << 8) + (((uint)byteSendData[10 + 1]) << 16) + (((uint)byteSendData[11 + 1]) << 24);
+            Config1 = (uint)byteSendData[12 + 1] + (((uint)byteSendData[13 + 1]) << 8) + (((uint)byteSendData[14 + 1]) << 16) + (((uint)byteSendData[15 + 1]) << 24);
 
             if (HID_Basic.CloseDevice(hidHandle) != (int)ErrorCode.Success)
             {
@@ -1405,7 +1405,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_StartISPProcess(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1414,12 +1414,12 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
-            byteSendDate[0] = 0xD0;
-            byteSendDate[1] = 0xFA;
+            Byte[] byteSendData = new Byte[64];
+            byteSendData[0] = 0xD0;
+            byteSendData[1] = 0xFA;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SwitchToLDROMFail;
             }
@@ -1439,7 +1439,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_CMD_Connect(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1448,22 +1448,22 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteInDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteInData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xAE;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xAE;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendDataFail;
             }
 
             Thread.Sleep(5);
             
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.ReadDataFail;
             }
@@ -1483,7 +1483,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_SetConfig(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -1498,14 +1498,14 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteInDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteInData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xA2;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xA2;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.SendDataFail;
@@ -1513,8 +1513,8 @@ namespace VelvoVo
 
             Thread.Sleep(2000);
 
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 HID_Basic.CloseDevice(hidHandle);
                 return (int)ErrorCode.ReadDataFail;
@@ -1523,23 +1523,23 @@ namespace VelvoVo
             byte[] ByteConfigCheck = new Byte[] { 0x7E, 0xEF, 0xE7, 0xFF, 0x00, 0xF0, 0x07, 0x00, 0x5A, 0x5A, 0xFF, 0xFF, 0xCF, 0xFF, 0xFF, 0xFF };
             // Searches the whole 64-byte reply for the 16-byte expected sequence. If the sequence
             // is found at any offset, nothing more is sent and the handle is closed.
-            int index = byteArrayIndexOf(byteInDate, ByteConfigCheck, 0);
+            int index = byteArrayIndexOf(byteInData, ByteConfigCheck, 0);
 
             // If the sequence is absent, both buffers are cleared, the send buffer is rebuilt as
             // below and sent, and the reply is read after another 2 s.
             if (index < 0)
             {
-                Array.Clear(byteSendDate, 0, byteSendDate.Length);
-                Array.Clear(byteInDate, 0, byteInDate.Length);
+                Array.Clear(byteSendData, 0, byteSendData.Length);
+                Array.Clear(byteInData, 0, byteInData.Length);
 
-                byteSendDate[0] = 0x02;
-                byteSendDate[4] = 0xA1;
+                byteSendData[0] = 0x02;
+                byteSendData[4] = 0xA1;
 
                 // The first 12 bytes of the sequence go to the payload, from byte 12.
-                Array.Copy(ByteConfigCheck, 0, byteSendDate, 12, 12);
+                Array.Copy(ByteConfigCheck, 0, byteSendData, 12, 12);
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
@@ -1547,8 +1547,8 @@ namespace VelvoVo
 
                 Thread.Sleep(2000);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
@@ -1571,7 +1571,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_SyncPackno(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1580,24 +1580,24 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteInDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteInData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xA4;
-            byteSendDate[7 + 1] = 0x01;
-            byteSendDate[11 + 1] = 0x01;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xA4;
+            byteSendData[7 + 1] = 0x01;
+            byteSendData[11 + 1] = 0x01;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendDataFail;
             }
 
             Thread.Sleep(5);
 
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.ReadDataFail;
             }
@@ -1616,7 +1616,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_EraseAll(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1625,22 +1625,22 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteInDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteInData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xA3;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xA3;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendDataFail;
             }
 
             Thread.Sleep(2000);
 
-            checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.ReadDataFail;
             }
@@ -1658,7 +1658,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_CMD_Disconnect(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1667,13 +1667,13 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xAF;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xAF;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendDataFail;
             }
@@ -1691,7 +1691,7 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_CMD_RESET(ushort vid, ushort pid)
         {
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -1700,13 +1700,13 @@ namespace VelvoVo
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            Byte[] byteSendDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
 
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xAD;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xAD;
 
-            checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-            if (checksum != (int)ErrorCode.Success)
+            result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendDataFail;
             }
@@ -1729,29 +1729,29 @@ namespace VelvoVo
         {
             IntPtr hidHandle = IntPtr.Zero;
 
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             int fileLength = 0;
             byte[] fileData = new byte[1024 * 128];
-            byte[] byteSendDate = new byte[64];
-            byte[] byteInDate = new byte[64];
+            byte[] byteSendData = new byte[64];
+            byte[] byteInData = new byte[64];
             int PacketNo = 0;
 
             try
             {
                 //讀取檔案中的Byte Array
-                FileStream fileSream = File.Open(fileName, FileMode.Open, FileAccess.Read);
-                BinaryReader r = new BinaryReader(fileSream);
-                fileLength = Convert.ToInt32(fileSream.Length);
+                FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read);
+                BinaryReader r = new BinaryReader(fileStream);
+                fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileSream.Length));
+                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
 
                 r.Close();
-                fileSream.Close();
+                fileStream.Close();
             }
             catch (Exception e)
             {
-                checksum = (int)ErrorCode.GetBinFileFail;
-                return checksum;
+                result = (int)ErrorCode.GetBinFileFail;
+                return result;
             }
 
             if (fileData.Length != fileLength)
@@ -1760,8 +1760,8 @@ namespace VelvoVo
 
             }
 
-            checksum = Set_OLED_StartISPProcess(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_StartISPProcess(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1769,24 +1769,24 @@ namespace VelvoVo
 
             Thread.Sleep(800);
 
-            checksum = Set_OLED_CMD_Connect(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_CMD_Connect(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
 
             Thread.Sleep(4);
 
-            checksum = Set_OLED_SyncPackno(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_SyncPackno(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
 
             Thread.Sleep(4);
 
-            checksum = Set_OLED_EraseAll(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_EraseAll(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1795,8 +1795,8 @@ namespace VelvoVo
 
             // Sync runs again after the erase, so numbering restarts from 1 just before the data
             // stream.
-            checksum = Set_OLED_SyncPackno(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_SyncPackno(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1812,16 +1812,16 @@ namespace VelvoVo
             // The counter starts at 2 and is incremented before each send, so on a clean run
             // packets are numbered 3, 4, 5, …. Each retry adds 1 before resending and 1 after.
             PacketNo = 2;
-            byteSendDate = new byte[64];
-            byteInDate = new byte[64];
+            byteSendData = new byte[64];
+            byteInData = new byte[64];
             // Each packet has report ID 2 at byte 0, the command at byte 4 (first packet only),
             // the packet number at bytes 8–9 and payload from byte 12; 52 payload bytes fill bytes
             // 12–63.
             for (int len = 0; len < fileLength;)
             {
-                Array.Clear(byteSendDate, 0, byteSendDate.Length);
+                Array.Clear(byteSendData, 0, byteSendData.Length);
 
-                byteSendDate[0] = 0x02;
+                byteSendData[0] = 0x02;
                 int length = fileLength - len;
                 if (length > 52)
                 {
@@ -1834,76 +1834,76 @@ namespace VelvoVo
                 if (len == 0)
                 {
                     length = length - 8;
-                    byteSendDate[4] = 0xA0; //Update-APROM
+                    byteSendData[4] = 0xA0; //Update-APROM
 
-                    byteSendDate[16] = (byte)((fileLength & 0x000000ff));
-                    byteSendDate[17] = (byte)((fileLength & 0x0000ff00) >> 8);
-                    byteSendDate[18] = (byte)((fileLength & 0x00ff0000) >> 16);
-                    byteSendDate[19] = (byte)((fileLength & 0xff000000) >> 24);
+                    byteSendData[16] = (byte)((fileLength & 0x000000ff));
+                    byteSendData[17] = (byte)((fileLength & 0x0000ff00) >> 8);
+                    byteSendData[18] = (byte)((fileLength & 0x00ff0000) >> 16);
+                    byteSendData[19] = (byte)((fileLength & 0xff000000) >> 24);
 
-                    Array.Copy(fileData, len, byteSendDate, 20, length);
+                    Array.Copy(fileData, len, byteSendData, 20, length);
                 }
                 else
                 {
-                    Array.Copy(fileData, len, byteSendDate, 12, length);
+                    Array.Copy(fileData, len, byteSendData, 12, length);
                 }
                 len = len + length;
 
                 PacketNo = PacketNo + 1;
-                byteSendDate[8] = (byte)(PacketNo & 0xff);
-                byteSendDate[9] = (byte)((PacketNo >> 8) & 0xff);
+                byteSendData[8] = (byte)(PacketNo & 0xff);
+                byteSendData[9] = (byte)((PacketNo >> 8) & 0xff);
 
                 // Sum of bytes 4–63, which skips the report ID and the three bytes before the
                 // command.
                 int inCheckSum = 0x00;
-                for (int i = 4; i < byteSendDate.Length; i++)
+                for (int i = 4; i < byteSendData.Length; i++)
                 {
-                    inCheckSum = inCheckSum + byteSendDate[i];
+                    inCheckSum = inCheckSum + byteSendData[i];
                 }
 
-                checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-                if (checksum != (int)ErrorCode.Success)
+                result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
-                checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
+                result = result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
 
                 //Send Fail - > for loop 10 times
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     // Up to ten resends of the same chunk, 2 s apart, each under a new packet
-                    // number. The first attempt whose write and read both succeed resets checksum
+                    // number. The first attempt whose write and read both succeed resets result
                     // to Success and ends the retries.
                     for (int p = 0; p < 10; p++)
                     {
                         Thread.Sleep(2000);
 
                         PacketNo = PacketNo + 1;
-                        byteSendDate[8] = (byte)(PacketNo & 0xff);
-                        byteSendDate[9] = (byte)((PacketNo >> 8) & 0xff);
+                        byteSendData[8] = (byte)(PacketNo & 0xff);
+                        byteSendData[9] = (byte)((PacketNo >> 8) & 0xff);
 
                         inCheckSum = 0x00;
-                        for (int i = 4; i < byteSendDate.Length; i++)
+                        for (int i = 4; i < byteSendData.Length; i++)
                         {
-                            inCheckSum = inCheckSum + byteSendDate[i];
+                            inCheckSum = inCheckSum + byteSendData[i];
                         }
 
-                        int WriteStatus = HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
+                        int WriteStatus = HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
                         Thread.Sleep(6);
-                        int ReadStatus = WriteStatus & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
+                        int ReadStatus = WriteStatus & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
                         PacketNo = PacketNo + 1;
                         Thread.Sleep(6);
                         if (ReadStatus == (int)ErrorCode.Success)
                         {
-                            checksum = (int)ErrorCode.Success;
+                            result = (int)ErrorCode.Success;
                             break;
                         }
                     }
 
                     // A chunk still unanswered after the ten resends ends the update.
-                    if (checksum != (int)ErrorCode.Success)
+                    if (result != (int)ErrorCode.Success)
                     {
                         HID_Basic.CloseDevice(hidHandle);
                         return (int)ErrorCode.ReadDataFail;
@@ -1934,29 +1934,29 @@ namespace VelvoVo
         {
             IntPtr hidHandle = IntPtr.Zero;
 
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
             int fileLength = 0;
             byte[] fileData = new byte[1024 * 128];
-            byte[] byteSendDate = new byte[64];
-            byte[] byteInDate = new byte[64];
+            byte[] byteSendData = new byte[64];
+            byte[] byteInData = new byte[64];
             int PacketNo = 0;
 
             try
             {
                 //讀取檔案中的Byte Array
-                FileStream fileSream = File.Open(fileName, FileMode.Open, FileAccess.Read);
-                BinaryReader r = new BinaryReader(fileSream);
-                fileLength = Convert.ToInt32(fileSream.Length);
+                FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read);
+                BinaryReader r = new BinaryReader(fileStream);
+                fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileSream.Length));
+                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
 
                 r.Close();
-                fileSream.Close();
+                fileStream.Close();
             }
             catch (Exception e)
             {
-                checksum = (int)ErrorCode.GetBinFileFail;
-                return checksum;
+                result = (int)ErrorCode.GetBinFileFail;
+                return result;
             }
 
             if (fileData.Length != fileLength)
@@ -1965,8 +1965,8 @@ namespace VelvoVo
 
             }
 
-            checksum = Set_OLED_StartISPProcess(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_StartISPProcess(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1974,8 +1974,8 @@ namespace VelvoVo
 
             Thread.Sleep(800);
 
-            checksum = Set_OLED_CMD_Connect(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_CMD_Connect(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1985,8 +1985,8 @@ namespace VelvoVo
 
             // The erase is sized by fileLength, so it covers only the 64 KiB steps that the image
             // reaches.
-            checksum = Set_OLED_EraseSPIFLASH(fileLength, vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_EraseSPIFLASH(fileLength, vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -1994,8 +1994,8 @@ namespace VelvoVo
             Thread.Sleep(2000);
 
 
-            checksum = Set_OLED_SyncPackno(vid, pid);
-            if (checksum != (int)ErrorCode.Success)
+            result = Set_OLED_SyncPackno(vid, pid);
+            if (result != (int)ErrorCode.Success)
             {
                 return (int)ErrorCode.SendCommandFail;
             }
@@ -2009,17 +2009,17 @@ namespace VelvoVo
             }
 
             PacketNo = 2;
-            byteSendDate = new byte[64];
-            byteInDate = new byte[64];
+            byteSendData = new byte[64];
+            byteInData = new byte[64];
             int count = 0;
             for (int len = 0; len < fileLength;)
             {
 
 
-                Array.Clear(byteSendDate, 0, byteSendDate.Length);
-                Array.Clear(byteInDate, 0, byteInDate.Length);
+                Array.Clear(byteSendData, 0, byteSendData.Length);
+                Array.Clear(byteInData, 0, byteInData.Length);
 
-                byteSendDate[0] = 0x02;
+                byteSendData[0] = 0x02;
                 // At most 44 payload bytes (bytes 20–63), because bytes 12–19 now hold the offset
                 // and the length.
                 int length = fileLength - len;
@@ -2030,50 +2030,50 @@ namespace VelvoVo
 
                 //Reurest SPI Flash
 
-                byteSendDate[4] = 0xD1; //Update-SPIFLASH
+                byteSendData[4] = 0xD1; //Update-SPIFLASH
 
 
                 // The destination offset is the running file position: 0, 44, 88, …. The third
                 // packet writes at 88 (0x58), so bytes 12–15 are 58 00 00 00.
-                byteSendDate[12] = (byte)((len & 0x000000ff));
-                byteSendDate[13] = (byte)((len & 0x0000ff00) >> 8);
-                byteSendDate[14] = (byte)((len & 0x00ff0000) >> 16);
-                byteSendDate[15] = (byte)((len & 0xff000000) >> 24);
+                byteSendData[12] = (byte)((len & 0x000000ff));
+                byteSendData[13] = (byte)((len & 0x0000ff00) >> 8);
+                byteSendData[14] = (byte)((len & 0x00ff0000) >> 16);
+                byteSendData[15] = (byte)((len & 0xff000000) >> 24);
 
                 // The chunk length is 44 except for the tail; a 100-byte file ends with a 12-byte
                 // chunk at offset 88.
-                byteSendDate[16] = (byte)((length & 0x000000ff));
-                byteSendDate[17] = (byte)((length & 0x0000ff00) >> 8);
-                byteSendDate[18] = (byte)((length & 0x00ff0000) >> 16);
-                byteSendDate[19] = (byte)((length & 0xff000000) >> 24);
+                byteSendData[16] = (byte)((length & 0x000000ff));
+                byteSendData[17] = (byte)((length & 0x0000ff00) >> 8);
+                byteSendData[18] = (byte)((length & 0x00ff0000) >> 16);
+                byteSendData[19] = (byte)((length & 0xff000000) >> 24);
 
-                Array.Copy(fileData, len, byteSendDate, 20, length);
+                Array.Copy(fileData, len, byteSendData, 20, length);
 
                 len = len + length;
 
                 // Numbering and retries work as in Set_OLED_UpdateAPROM: packets are 3, 4, 5, … on
                 // a clean run.
                 PacketNo = PacketNo + 1;
-                byteSendDate[8] = (byte)(PacketNo & 0xff);
-                byteSendDate[9] = (byte)((PacketNo >> 8) & 0xff);
+                byteSendData[8] = (byte)(PacketNo & 0xff);
+                byteSendData[9] = (byte)((PacketNo >> 8) & 0xff);
 
                 int inCheckSum = 0x00;
-                for (int i = 4; i < byteSendDate.Length; i++)
+                for (int i = 4; i < byteSendData.Length; i++)
                 {
-                    inCheckSum = inCheckSum + byteSendDate[i];
+                    inCheckSum = inCheckSum + byteSendData[i];
                 }
 
-                checksum = checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
-                if (checksum != (int)ErrorCode.Success)
+                result = result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
                 }
 
-                checksum = checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
+                result = result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
 
                 //Send Fail - > for loop 10 times
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     // Resends the same chunk, with offset and length unchanged, under a new packet
                     // number, up to ten times 2 s apart.
@@ -2082,29 +2082,29 @@ namespace VelvoVo
                         Thread.Sleep(2000);
 
                         PacketNo = PacketNo + 1;
-                        byteSendDate[8] = (byte)(PacketNo & 0xff);
-                        byteSendDate[9] = (byte)((PacketNo >> 8) & 0xff);
+                        byteSendData[8] = (byte)(PacketNo & 0xff);
+                        byteSendData[9] = (byte)((PacketNo >> 8) & 0xff);
 
                         inCheckSum = 0x00;
-                        for (int i = 4; i < byteSendDate.Length; i++)
+                        for (int i = 4; i < byteSendData.Length; i++)
                         {
-                            inCheckSum = inCheckSum + byteSendDate[i];
+                            inCheckSum = inCheckSum + byteSendData[i];
                         }
 
-                        int WriteStatus = HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length);
+                        int WriteStatus = HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length);
                         Thread.Sleep(6);
-                        int ReadStatus = WriteStatus & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length);
+                        int ReadStatus = WriteStatus & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length);
                         PacketNo = PacketNo + 1;
                         Thread.Sleep(6);
                         if (ReadStatus == (int)ErrorCode.Success)
                         {
-                            checksum = (int)ErrorCode.Success;
+                            result = (int)ErrorCode.Success;
                             break;
                         }
                     }
 
                     // A chunk still unanswered after the ten resends ends the update.
-                    if (checksum != (int)ErrorCode.Success)
+                    if (result != (int)ErrorCode.Success)
                     {
                         HID_Basic.CloseDevice(hidHandle);
                         return (int)ErrorCode.ReadDataFail;
@@ -2140,10 +2140,10 @@ namespace VelvoVo
             // 0xD0 0xF0 report, waits 1 s, reads the reply, then waits another 1 s; reply 0x15
             // gives highVersion 1 and lowVersion 5. There is no presence check first, so a missing
             // device shows up as OpenDeviceFail.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteRecDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteRecData = new Byte[64];
 
             IntPtr hidHandle = IntPtr.Zero;
 
@@ -2155,13 +2155,13 @@ namespace VelvoVo
                     return (int)ErrorCode.OpenDeviceFail;
                 }
 
-                byteSendDate[0] = 0xD0;
-                byteSendDate[1] = 0xF0;
+                byteSendData[0] = 0xD0;
+                byteSendData[1] = 0xF0;
 
 
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.SendDataFail;
@@ -2169,16 +2169,16 @@ namespace VelvoVo
 
                 Thread.Sleep(1000);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteRecDate, (ulong)byteRecDate.Length));
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteRecData, (ulong)byteRecData.Length));
                 Thread.Sleep(1000);
-                if (checksum != (int)ErrorCode.Success)
+                if (result != (int)ErrorCode.Success)
                 {
                     HID_Basic.CloseDevice(hidHandle);
                     return (int)ErrorCode.ReadDataFail;
                 }
 
-                highVersion = (byte)(byteRecDate[2] >> 4);
-                lowVersion = (byte)(byteRecDate[2] & 0x0f);
+                highVersion = (byte)(byteRecData[2] >> 4);
+                lowVersion = (byte)(byteRecData[2] & 0x0f);
             }
 
             if (HID_Basic.CloseDevice(hidHandle) != (int)ErrorCode.Success)
@@ -2202,7 +2202,7 @@ namespace VelvoVo
             // offset in bytes 12–15, and waits 2 s before reading each reply. Example: 150000
             // bytes gives offsets 0, 65536 and 131072, three requests and about 6 s. A
             // binFileLength of 0 or less sends nothing; the device is only opened and closed.
-            int checksum = (int)ErrorCode.Success;
+            int result = (int)ErrorCode.Success;
 
             IntPtr hidHandle = IntPtr.Zero;
             hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
@@ -2212,31 +2212,31 @@ namespace VelvoVo
             }
 
 
-            Byte[] byteSendDate = new Byte[64];
-            Byte[] byteInDate = new Byte[64];
+            Byte[] byteSendData = new Byte[64];
+            Byte[] byteInData = new Byte[64];
 
             
-            byteSendDate[0] = 0x02;
-            byteSendDate[4] = 0xD0;
+            byteSendData[0] = 0x02;
+            byteSendData[4] = 0xD0;
 
             // i steps by 0x10000. Bytes 0 and 4 are set once above and reused by every request;
             // only the offset bytes change.
             for(int i =0; i< binFileLength; i=i+64*1024)
             {
-                byteSendDate[(12)] = (byte)((i & 0x000000ff));  //Flash Addr
-                byteSendDate[(13)] = (byte)((i & 0x0000ff00) >> 8);
-                byteSendDate[(14)] = (byte)((i & 0x00ff0000) >> 16);
-                byteSendDate[(15)] = (byte)((i & 0xff000000) >> 24);
+                byteSendData[(12)] = (byte)((i & 0x000000ff));  //Flash Addr
+                byteSendData[(13)] = (byte)((i & 0x0000ff00) >> 8);
+                byteSendData[(14)] = (byte)((i & 0x00ff0000) >> 16);
+                byteSendData[(15)] = (byte)((i & 0xff000000) >> 24);
 
-                checksum = (checksum & HID_Basic.WriteDeviceOutput(hidHandle, byteSendDate, (ulong)byteSendDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.SendDataFail;
                 }
                 Thread.Sleep(2000);
 
-                checksum = (checksum & HID_Basic.ReadDeviceInput(hidHandle, byteInDate, (ulong)byteInDate.Length));
-                if (checksum != (int)ErrorCode.Success)
+                result = (result & HID_Basic.ReadDeviceInput(hidHandle, byteInData, (ulong)byteInData.Length));
+                if (result != (int)ErrorCode.Success)
                 {
                     return (int)ErrorCode.ReadDataFail;
                 }
