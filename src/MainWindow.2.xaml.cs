@@ -124,7 +124,7 @@ namespace VelvoVo
 
             logW.Log_Write("//==================== Start Update Tool ====================//");
             CRegistry.SetKeyValue("", "IsBusy", 1, RegistryValueKind.DWord);
-            Nuvoton_FW_Update.eve += FWUpdateEventHanlder;
+            Nuvoton_FW_Update.ProgressChanged += FWUpdateEventHanlder;
             FWUpdateWorker_LED.DoWork += LEDFWUpdate_Monitor;
             FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
             FWUpdateWorker_OLED.DoWork += OLEDFWUpdate_Monitor;

@@ -7,7 +7,7 @@
  * results to the UI thread. Command-line flags choose between a visible window whose buttons start
  * BackgroundWorker flashes, a silent registry report (-v), a silent flash (-f) and a
  * board-specific path (-7c35) that ends the process with an exit code. Progress reaches the bar
- * through the static eve event, and outcomes go to OLED.log and to registry values.
+ * through the static ProgressChanged event, and outcomes go to OLED.log and to registry values.
  */
 using Microsoft.Win32;
 using PelravelHid;
@@ -251,7 +251,7 @@ namespace VelvoVo
             CRegistry.SetKeyValue("", "IsBusy", 1, RegistryValueKind.DWord);
             // Subscribes to the flash library's static progress event; FWUpdateEventHanlder reads
             // each percentage from the sender argument.
-            Nuvoton_FW_Update.eve += new EventHandler(FWUpdateEventHanlder);
+            Nuvoton_FW_Update.ProgressChanged += new EventHandler(FWUpdateEventHanlder);
             FWUpdateWorker_LED.DoWork += new DoWorkEventHandler(LEDFWUpdate_Monitor);
             FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
             FWUpdateWorker_OLED.DoWork += new DoWorkEventHandler(OLEDFWUpdate_Monitor);

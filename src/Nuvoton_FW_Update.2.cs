@@ -7,7 +7,7 @@ namespace VelvoVo
 {
 	internal partial class Nuvoton_FW_Update
 	{
-		public static event EventHandler eve;
+		public static event EventHandler ProgressChanged;
 
 		public static string GetErrorString(int error)
 		{
@@ -201,7 +201,7 @@ namespace VelvoVo
 					HID_Basic.CloseDevice(handle);
 					return (int)ErrorCode.CheckSumFail;
 				}
-				eve(position * 100 / fileLength, null);
+				ProgressChanged(position * 100 / fileLength, null);
 			}
 			HID_Basic.CloseDevice(handle);
 			return 1;
@@ -1027,7 +1027,7 @@ namespace VelvoVo
 						return (int)ErrorCode.ReadDataFail;
 					}
 				}
-				eve(position * 100 / fileLength, null);
+				ProgressChanged(position * 100 / fileLength, null);
 			}
 			Thread.Sleep(500);
 			HID_Basic.CloseDevice(handle);
@@ -1142,7 +1142,7 @@ namespace VelvoVo
 						return (int)ErrorCode.ReadDataFail;
 					}
 				}
-				eve(position * 100 / fileLength, null);
+				ProgressChanged(position * 100 / fileLength, null);
 			}
 			Thread.Sleep(500);
 			HID_Basic.CloseDevice(handle);

@@ -6,9 +6,9 @@
  * payload from byte 12. Each small helper opens its own HID_Basic handle, exchanges one or a few
  * reports, closes the handle and returns an ErrorCode as int. The three file-update routines chain
  * these helpers in a fixed order with sleeps between, then keep one handle open while streaming
- * the file and raising eve with a percentage. Queries to the running application (versions,
- * checksums, reset) use 64-byte reports with report ID 1 or 0xD0 at byte 0 and read results at
- * fixed offsets.
+ * the file and raising ProgressChanged with a percentage. Queries to the running application
+ * (versions, checksums, reset) use 64-byte reports with report ID 1 or 0xD0 at byte 0 and read
+ * results at fixed offsets.
  */
 using PelravelHid;
 using System;
@@ -309,7 +309,7 @@ namespace VelvoVo
         /// the boxed integer percentage (0–100) and the EventArgs is null. It is invoked directly,
         /// so a handler must be attached before an update starts.
         /// </summary>
-        public static event EventHandler eve;
+        public static event EventHandler ProgressChanged;
         /// <summary>
         /// Maps a status code to display text. Any value outside the enum falls through to the
         /// default text.
@@ -635,7 +635,7 @@ namespace VelvoVo
 
                 // Integer percentage of bytes sent: for the 100-byte example it reports 48, then
                 // 100. len * 100 stays within int for files smaller than about 21 MB.
-                eve.Invoke(len * 100 / fileLength, null);
+                ProgressChanged.Invoke(len * 100 / fileLength, null);
             }
 
             HID_Basic.CloseDevice(hidHandle);
@@ -1912,7 +1912,7 @@ namespace VelvoVo
 
                 // Percentage after each chunk; for the 1000-byte example the first value is 44 *
                 // 100 / 1000 = 4.
-                eve.Invoke(len * 100 / fileLength, null);
+                ProgressChanged.Invoke(len * 100 / fileLength, null);
             }
 
             // Nothing is sent after the last chunk; Set_OLED_CMD_Disconnect and Set_OLED_CMD_RESET
@@ -2112,7 +2112,7 @@ namespace VelvoVo
                 }
 
                 // Integer percentage of bytes written so far, raised after every chunk.
-                eve.Invoke(len * 100 / fileLength, null);
+                ProgressChanged.Invoke(len * 100 / fileLength, null);
             }
 
             Thread.Sleep(500);

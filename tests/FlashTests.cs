@@ -27,12 +27,12 @@ namespace VelvoVo.Tests
         {
             HID_Basic.Devices.Clear();
             onProgress = (sender, e) => { progress.Add((int)sender); afterChunk(); };
-            Nuvoton_FW_Update.eve += onProgress;
+            Nuvoton_FW_Update.ProgressChanged += onProgress;
         }
 
         public void Dispose()
         {
-            Nuvoton_FW_Update.eve -= onProgress;
+            Nuvoton_FW_Update.ProgressChanged -= onProgress;
         }
 
         static HID_Basic.Device AddDevice(ushort pid, byte firmware, byte loader, bool inLoader = false)
