@@ -124,11 +124,11 @@ namespace VelvoVo
 
             logW.Log_Write("//==================== Start Update Tool ====================//");
             CRegistry.SetKeyValue("", "IsBusy", 1, RegistryValueKind.DWord);
-            Nuvoton_FW_Update.ProgressChanged += FWUpdateEventHanlder;
+            Nuvoton_FW_Update.ProgressChanged += FWUpdateEventHandler;
             FWUpdateWorker_LED.DoWork += LEDFWUpdate_Monitor;
-            FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
+            FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHandler;
             FWUpdateWorker_OLED.DoWork += OLEDFWUpdate_Monitor;
-            FWUpdateWorker_OLED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
+            FWUpdateWorker_OLED.RunWorkerCompleted += FWUpdateCompletedEventHandler;
 
             int arg_v = Array.IndexOf(pargs, "-v");
             int arg_f = Array.IndexOf(pargs, "-f");
@@ -1206,7 +1206,7 @@ namespace VelvoVo
             logW.Log_Write("// CheckSpecial - Pass.");
             return true;
         }
-        private void FWUpdateCompletedEventHanlder(object sender, EventArgs e)
+        private void FWUpdateCompletedEventHandler(object sender, EventArgs e)
         {
             ProgressBar_FWUpdate.Value = 100;
             logW.Log_Write("// FW update UI - Completed");
@@ -1263,7 +1263,7 @@ namespace VelvoVo
             }
         }
 
-        private void FWUpdateEventHanlder(object sender, EventArgs e)
+        private void FWUpdateEventHandler(object sender, EventArgs e)
         {
             ProgressBar_Count = (int)sender;
         }

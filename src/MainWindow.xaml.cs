@@ -56,7 +56,7 @@ namespace VelvoVo
         string JT1Path = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Temp\\JT1Toucher\\";
         /// <summary>
         /// The two workers run the OLED and LED flashes off the UI thread and share
-        /// FWUpdateCompletedEventHanlder; their IsBusy flags block a second flash and also block
+        /// FWUpdateCompletedEventHandler; their IsBusy flags block a second flash and also block
         /// closing the window while one runs.
         /// </summary>
         readonly BackgroundWorker FWUpdateWorker_OLED = new BackgroundWorker();
@@ -107,7 +107,7 @@ namespace VelvoVo
         string Binfile_OLED_SPIFLASH = "";
 
         /// <summary>
-        /// Read by FWUpdateCompletedEventHanlder to pick the success or failure message; the LED
+        /// Read by FWUpdateCompletedEventHandler to pick the success or failure message; the LED
         /// worker sets it too, so it holds the result of whichever flash ran last, for the LED
         /// that of both MCUs.
         /// </summary>
@@ -249,13 +249,13 @@ namespace VelvoVo
             // IsBusy stays 1 from here until Window_Closing writes 2, marking the tool as running
             // in between.
             CRegistry.SetKeyValue("", "IsBusy", 1, RegistryValueKind.DWord);
-            // Subscribes to the flash library's static progress event; FWUpdateEventHanlder reads
+            // Subscribes to the flash library's static progress event; FWUpdateEventHandler reads
             // each percentage from the sender argument.
-            Nuvoton_FW_Update.ProgressChanged += new EventHandler(FWUpdateEventHanlder);
+            Nuvoton_FW_Update.ProgressChanged += new EventHandler(FWUpdateEventHandler);
             FWUpdateWorker_LED.DoWork += new DoWorkEventHandler(LEDFWUpdate_Monitor);
-            FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
+            FWUpdateWorker_LED.RunWorkerCompleted += FWUpdateCompletedEventHandler;
             FWUpdateWorker_OLED.DoWork += new DoWorkEventHandler(OLEDFWUpdate_Monitor);
-            FWUpdateWorker_OLED.RunWorkerCompleted += FWUpdateCompletedEventHanlder;
+            FWUpdateWorker_OLED.RunWorkerCompleted += FWUpdateCompletedEventHandler;
 
             // Lowercasing lets "-V" or "-F" match the lowercase flags tested below.
             for (int i = 0; i < pargs.Length; i++)
@@ -1563,7 +1563,7 @@ namespace VelvoVo
         /// chains the LED flash to MCU 2 when MCU 1 was just done. Otherwise it finishes with
         /// cleanup, an MCU reset and a restart prompt, or re-enables the buttons after a failure.
         /// </summary>
-        private void FWUpdateCompletedEventHanlder(object sender, EventArgs e)
+        private void FWUpdateCompletedEventHandler(object sender, EventArgs e)
         {
             ProgressBar_FWUpdate.Value = 100;
             logW.Log_Write("// FW update UI - Completed");
@@ -1643,7 +1643,7 @@ namespace VelvoVo
             }
         }
 
-        private void FWUpdateEventHanlder(object sender, EventArgs e)
+        private void FWUpdateEventHandler(object sender, EventArgs e)
         {
             // sender carries the progress value as a boxed int; the property setter posts it to
             // the bar on the UI thread.
@@ -1721,7 +1721,7 @@ namespace VelvoVo
         {
             int result = 0;
 
-            // Progress reaches the bar through FWUpdateEventHanlder while this call runs. The
+            // Progress reaches the bar through FWUpdateEventHandler while this call runs. The
             // write's result is kept apart, so a failed write is shown here and only a later
             // failure at the end.
             result = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_Target, PID_Target);
