@@ -10,7 +10,7 @@ namespace VelvoVo
     internal static class JT1
     {
         internal static string JT1_vbs => new StreamReader(Open("JT1.vbs")).ReadToEnd();
-        internal static string DelJT11_cmd => new StreamReader(Open("DelJT1.cmd")).ReadToEnd();
+        internal static string DelJT1_cmd => new StreamReader(Open("DelJT1.cmd")).ReadToEnd();
         internal static byte[] JT1Toucher_exe => Bytes("JT1Toucher.exe");
         internal static byte[] Driver_Engine_x64_dll => Bytes("Driver_Engine_x64.dll");
         internal static byte[] NTIOLib_sys => Bytes("NTIOLib.sys");

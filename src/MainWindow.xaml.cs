@@ -839,7 +839,7 @@ namespace VelvoVo
             int RetryCount = 3;
             int VID_3F00_Count = 0;
             int VID_0076_Count = 0;
-            int VID_780B_Count = 0;
+            int VID_7863_Count = 0;
             int VID_PELRAVEL_Count = 0;
             int VID_PELRAVEL_Count1 = 0;
             ushort MS_PID = 0;
@@ -852,7 +852,7 @@ namespace VelvoVo
                 MCU_1 = MCU_2 = false;
                 VID_3F00_Count = HID_Basic.IsDeviceConnect_Number(0x0416, 0x3F00, 0, 0);
                 VID_0076_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x0076, 0, 0);
-                VID_780B_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x7863, 0, 0);
+                VID_7863_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x7863, 0, 0);
 
                 //安全開機狀態下
                 foreach (ushort SafeBoot in Nuvoton_FW_Update.List_Support_1)
@@ -886,20 +886,20 @@ namespace VelvoVo
 
                 // A single device becomes MCU 1. A lone 0x7863 device or a lone second-list
                 // partner matches no branch and leaves MCU_1 false.
-                if ((VID_3F00_Count + VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 1)
+                if ((VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 1)
                 {
                     MCU_1 = true;
-                    if (VID_3F00_Count == 1 && (VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    if (VID_3F00_Count == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0416;
                         PID_MCU1 = 0x3F00;
                     }
-                    else if (VID_0076_Count == 1 && (VID_3F00_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_0076_Count == 1 && (VID_3F00_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
                         PID_MCU1 = 0x0076;
                     }
-                    else if (VID_PELRAVEL_Count == 1 && (VID_3F00_Count + VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_PELRAVEL_Count == 1 && (VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x1452;
                         PID_MCU1 = MS_PID;
@@ -909,55 +909,55 @@ namespace VelvoVo
                         MCU_1 = false;
                     }
                 }
-                else if ((VID_3F00_Count + VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 2)
+                else if ((VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 2)
                 {
                     // Two devices become MCU 1 and MCU 2 in the listed pairings. In most mixed
                     // pairs the non-0x3F00 device is MCU 1; in the 0x3F00 + 0x7863 and 0x3F00 +
                     // partner pairs the 0x3F00 device is MCU 1.
                     MCU_1 = MCU_2 = true;
-                    if (VID_3F00_Count == 2 && (VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    if (VID_3F00_Count == 2 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0416;
                         PID_MCU1 = 0x3F00;
                         VID_MCU2 = 0x0416;
                         PID_MCU2 = 0x3F00;
                     }
-                    else if (VID_3F00_Count == 1 && VID_0076_Count == 1 && (VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_3F00_Count == 1 && VID_0076_Count == 1 && (VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
                         PID_MCU1 = 0x0076;
                         VID_MCU2 = 0x0416;
                         PID_MCU2 = 0x3F00;
                     }
-                    else if (VID_3F00_Count == 1 && VID_780B_Count == 1 && (VID_0076_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_3F00_Count == 1 && VID_7863_Count == 1 && (VID_0076_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0416;
                         PID_MCU1 = 0x3F00;
                         VID_MCU2 = 0x0DD8;
                         PID_MCU2 = 0x7863;
                     }
-                    else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count == 1 && (VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x1452;
                         PID_MCU1 = MS_PID;
                         VID_MCU2 = 0x0416;
                         PID_MCU2 = 0x3F00;
                     }
-                    else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count == 0))
+                    else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count == 0))
                     {
                         VID_MCU1 = 0x0416;
                         PID_MCU1 = 0x3F00;
                         VID_MCU2 = 0x0DD8;
                         PID_MCU2 = Nuvoton_FW_Update.Dict_PID[MS_PID];
                     }
-                    else if (VID_0076_Count == 1 && VID_780B_Count == 1 && (VID_3F00_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
+                    else if (VID_0076_Count == 1 && VID_7863_Count == 1 && (VID_3F00_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
                         PID_MCU1 = 0x0076;
                         VID_MCU2 = 0x0DD8;
                         PID_MCU2 = 0x7863;
                     }
-                    else if (VID_PELRAVEL_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_3F00_Count + VID_0076_Count + VID_780B_Count == 0))
+                    else if (VID_PELRAVEL_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_3F00_Count + VID_0076_Count + VID_7863_Count == 0))
                     {
                         VID_MCU1 = 0x1452;
                         PID_MCU1 = MS_PID;
@@ -1125,12 +1125,12 @@ namespace VelvoVo
             // The result depends only on the final counts: none or more than two devices fail, and
             // one or two pass here. Whether they were actually assigned is carried by MCU_1 and
             // MCU_2.
-            if ((VID_3F00_Count + VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 0)
+            if ((VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) == 0)
             {
                 logW.Log_Write("// CheckConnect - Device not connected.");
                 return false;
             }
-            else if ((VID_3F00_Count + VID_0076_Count + VID_780B_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) > 2)
+            else if ((VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1) > 2)
             {
                 logW.Log_Write("// CheckConnect - Mutiple device connected.");
                 return false;
@@ -1919,7 +1919,7 @@ namespace VelvoVo
             Dictionary<string, Object> FileList = new Dictionary<string, Object>
             {
                 { "JT1.vbs", JT1.JT1_vbs },
-                { "DelJT1.cmd", JT1.DelJT11_cmd },
+                { "DelJT1.cmd", JT1.DelJT1_cmd },
                 { "JT1Toucher.exe", JT1.JT1Toucher_exe },
                 { "Driver_Engine_x64.dll", JT1.Driver_Engine_x64_dll },
                 { "NTIOLib.sys", JT1.NTIOLib_sys },
