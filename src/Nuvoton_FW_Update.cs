@@ -23,9 +23,8 @@ namespace VelvoVo
     {
         /// <summary>
         /// Command codes of the bootloader protocol, written at byte 1 of a 65-byte report by the
-        /// LDROM_* methods. The Set_OLED_* methods write several of the same values as literals at
-        /// byte 4: 0xAE, 0xAF, 0xAD, 0xA4, 0xA3, 0xA0, 0xA2, 0xA1, 0xD0 and 0xD1. UpdateAPROM
-        /// writes CMD_RESEND_PACKET's value 0xFF at byte 4 when it resends a packet.
+        /// LDROM_* methods. The Set_OLED_* methods write several of them at byte 4 of a 64-byte
+        /// report, and UpdateAPROM writes CMD_RESEND_PACKET at byte 4 when it resends a packet.
         /// </summary>
         private enum LDROM_CMD
         {
@@ -371,13 +370,9 @@ namespace VelvoVo
             // the next is sent. It returns the first failing ErrorCode or Success and does not
             // switch the device back to its application; LDROM_GotoAPROM or Set_ResetMCU does
             // that.
-            IntPtr hidHandle = IntPtr.Zero;
-
             int result = (int)ErrorCode.Success;
             int fileLength = 0;
-            // Replaced by the array that ReadBytes returns, so this 128 KiB allocation does not
-            // limit the file size.
-            byte[] fileData = new byte[1024 * 128];
+            byte[] fileData;
             byte[] byteSendData = new byte[65];
             byte[] byteInData = new byte[65];
             int PacketNo = 2;
@@ -391,17 +386,16 @@ namespace VelvoVo
                 // catch below turns that into GetBinFileFail.
                 fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
+                fileData = r.ReadBytes(fileLength);
 
                 r.Close();
                 fileStream.Close();
             }
-            catch (Exception e)
+            catch
             {
                 // Any exception while opening or reading the file, such as a missing path or a
                 // locked file, is reported as GetBinFileFail.
-                result = (int)ErrorCode.GetBinFileFail;
-                return result;
+                return (int)ErrorCode.GetBinFileFail;
             }
 
             // ReadBytes can return fewer bytes than requested if the stream ends early; a short
@@ -468,7 +462,7 @@ namespace VelvoVo
 
             // One handle stays open for the whole packet stream, unlike the helpers, which open
             // one per exchange.
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
 
             if (hidHandle == IntPtr.Zero)
             {
@@ -480,8 +474,6 @@ namespace VelvoVo
             // packets go out as 3, 5, 7, …. After each send it is incremented again to the number
             // the reply must echo: 4, 6, 8, ….
             PacketNo = 2;
-            byteSendData = new byte[65];
-            byteInData = new byte[65];
             // Each pass builds and sends one report. len advances only by the bytes actually
             // copied, so the loop ends exactly at fileLength, and an empty file sends no packets.
             for (int len = 0; len < fileLength;)
@@ -582,10 +574,10 @@ namespace VelvoVo
 
                         byteSendFail = false;
 
-                        // Byte 4 set to 0xFF, the value of CMD_RESEND_PACKET, marks the report as
-                        // a resend; the payload is sent as before, under the next packet number,
-                        // and the checksum is summed again over the changed report.
-                        byteSendData[4] = 0xFF;
+                        // Byte 4 set to CMD_RESEND_PACKET marks the report as a resend; the payload
+                        // is sent as before, under the next packet number, and the checksum is
+                        // summed again over the changed report.
+                        byteSendData[4] = (byte)LDROM_CMD.CMD_RESEND_PACKET;
                         byteSendData[5] = (byte)(PacketNo & 0xff);
                         byteSendData[6] = (byte)((PacketNo >> 8) & 0xff);
 
@@ -657,9 +649,7 @@ namespace VelvoVo
             // wait for the switch; UpdateAPROM polls for the bootloader PID afterwards.
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -697,9 +687,7 @@ namespace VelvoVo
             // Tells the bootloader to start the application with CMD_RUN_APROM. It is write only,
             // and failures are reported as SwitchToAPROMFail.
             int result = (int)ErrorCode.Success;
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -743,9 +731,7 @@ namespace VelvoVo
             // the same buffer, and only whether the read succeeded is checked, not the reply's
             // content. Both transfer failures are reported as SwitchToLDROMFail.
             int result = (int)ErrorCode.Success;
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -802,9 +788,7 @@ namespace VelvoVo
             // only after both transfers succeed, so on any failure the caller's value is
             // unchanged.
             int result = (int)ErrorCode.Success;
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -858,9 +842,7 @@ namespace VelvoVo
             // Synchronises packet numbering before a stream. It sends CMD_SYNC_PACKNO with packet
             // number 1 at byte 5 and 1 as the first payload byte at byte 9.
             int result = (int)ErrorCode.Success;
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1242,7 +1224,6 @@ namespace VelvoVo
         /// </summary>
         public static int APROM_Set_LedDefaultSetting(ushort vid, ushort pid)
         {
-            IntPtr hidHandle = IntPtr.Zero;
             Byte[] byteSendData =
                 {
                     0x52, 0x01,   0xFF, 0x00, 0x00, 0x28, 0x00,     0xFF, 0x00, 0x80, 0x00, 0x01,   0xFF, 0x00, 0x00, 0x28,
@@ -1260,7 +1241,7 @@ namespace VelvoVo
                     0x00,   0x80, 0x00, 0x01
                 };
 
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1291,9 +1272,7 @@ namespace VelvoVo
             // written as 78 56 34 12. The reply is read into the send buffer, and only whether the
             // read succeeded is checked.
             int result = (int)ErrorCode.Success;
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1360,9 +1339,7 @@ namespace VelvoVo
             Config0 = 0;
             Config1 = 0;
 
-            IntPtr hidHandle = IntPtr.Zero;
-
-            hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(VID_Nuvoton, PID_LDROM, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1407,8 +1384,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1441,8 +1417,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1452,7 +1427,7 @@ namespace VelvoVo
             Byte[] byteInData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xAE;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_CONNECT;
 
             result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
             if (result != (int)ErrorCode.Success)
@@ -1485,14 +1460,12 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-
             if(pid != 0x7c70)
             {
                 return (int)ErrorCode.OpenDeviceFail;
             }
 
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1502,7 +1475,7 @@ namespace VelvoVo
             Byte[] byteInData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xA2;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_READ_CONFIG;
 
             result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
             if (result != (int)ErrorCode.Success)
@@ -1533,7 +1506,7 @@ namespace VelvoVo
                 Array.Clear(byteInData, 0, byteInData.Length);
 
                 byteSendData[0] = 0x02;
-                byteSendData[4] = 0xA1;
+                byteSendData[4] = (byte)LDROM_CMD.CMD_UPDATE_CONFIG;
 
                 // The first 12 bytes of the sequence go to the payload, from byte 12.
                 Array.Copy(ByteConfigCheck, 0, byteSendData, 12, 12);
@@ -1573,8 +1546,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1584,7 +1556,7 @@ namespace VelvoVo
             Byte[] byteInData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xA4;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_SYNC_PACKNO;
             byteSendData[7 + 1] = 0x01;
             byteSendData[11 + 1] = 0x01;
 
@@ -1618,8 +1590,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1629,7 +1600,7 @@ namespace VelvoVo
             Byte[] byteInData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xA3;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_ERASE_ALL;
 
             result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
             if (result != (int)ErrorCode.Success)
@@ -1660,8 +1631,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1670,7 +1640,7 @@ namespace VelvoVo
             Byte[] byteSendData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xAF;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_DISCONNECT;
 
             result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
             if (result != (int)ErrorCode.Success)
@@ -1693,8 +1663,7 @@ namespace VelvoVo
         {
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -1703,7 +1672,7 @@ namespace VelvoVo
             Byte[] byteSendData = new Byte[64];
 
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xAD;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_RESET;
 
             result = (result & HID_Basic.WriteDeviceOutput(hidHandle, byteSendData, (ulong)byteSendData.Length));
             if (result != (int)ErrorCode.Success)
@@ -1727,11 +1696,9 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_UpdateAPROM(string fileName, ushort vid, ushort pid)
         {
-            IntPtr hidHandle = IntPtr.Zero;
-
             int result = (int)ErrorCode.Success;
             int fileLength = 0;
-            byte[] fileData = new byte[1024 * 128];
+            byte[] fileData;
             byte[] byteSendData = new byte[64];
             byte[] byteInData = new byte[64];
             int PacketNo = 0;
@@ -1743,15 +1710,14 @@ namespace VelvoVo
                 BinaryReader r = new BinaryReader(fileStream);
                 fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
+                fileData = r.ReadBytes(fileLength);
 
                 r.Close();
                 fileStream.Close();
             }
-            catch (Exception e)
+            catch
             {
-                result = (int)ErrorCode.GetBinFileFail;
-                return result;
+                return (int)ErrorCode.GetBinFileFail;
             }
 
             if (fileData.Length != fileLength)
@@ -1802,7 +1768,7 @@ namespace VelvoVo
             }
             Thread.Sleep(4);
 
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
 
             if (hidHandle == IntPtr.Zero)
             {
@@ -1812,8 +1778,6 @@ namespace VelvoVo
             // The counter starts at 2 and is incremented before each send, so on a clean run
             // packets are numbered 3, 4, 5, …. Each retry adds 1 before resending and 1 after.
             PacketNo = 2;
-            byteSendData = new byte[64];
-            byteInData = new byte[64];
             // Each packet has report ID 2 at byte 0, the command at byte 4 (first packet only),
             // the packet number at bytes 8–9 and payload from byte 12; 52 payload bytes fill bytes
             // 12–63.
@@ -1834,7 +1798,7 @@ namespace VelvoVo
                 if (len == 0)
                 {
                     length = length - 8;
-                    byteSendData[4] = 0xA0; //Update-APROM
+                    byteSendData[4] = (byte)LDROM_CMD.CMD_UPDATE_APROM;
 
                     byteSendData[16] = (byte)((fileLength & 0x000000ff));
                     byteSendData[17] = (byte)((fileLength & 0x0000ff00) >> 8);
@@ -1932,11 +1896,9 @@ namespace VelvoVo
         /// </summary>
         public static int Set_OLED_UpdateSPIFLASH(string fileName, ushort vid, ushort pid)
         {
-            IntPtr hidHandle = IntPtr.Zero;
-
             int result = (int)ErrorCode.Success;
             int fileLength = 0;
-            byte[] fileData = new byte[1024 * 128];
+            byte[] fileData;
             byte[] byteSendData = new byte[64];
             byte[] byteInData = new byte[64];
             int PacketNo = 0;
@@ -1948,15 +1910,14 @@ namespace VelvoVo
                 BinaryReader r = new BinaryReader(fileStream);
                 fileLength = Convert.ToInt32(fileStream.Length);
 
-                fileData = r.ReadBytes(Convert.ToInt32(fileStream.Length));
+                fileData = r.ReadBytes(fileLength);
 
                 r.Close();
                 fileStream.Close();
             }
-            catch (Exception e)
+            catch
             {
-                result = (int)ErrorCode.GetBinFileFail;
-                return result;
+                return (int)ErrorCode.GetBinFileFail;
             }
 
             if (fileData.Length != fileLength)
@@ -2001,7 +1962,7 @@ namespace VelvoVo
             }
             Thread.Sleep(4);
 
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
 
             if (hidHandle == IntPtr.Zero)
             {
@@ -2009,9 +1970,6 @@ namespace VelvoVo
             }
 
             PacketNo = 2;
-            byteSendData = new byte[64];
-            byteInData = new byte[64];
-            int count = 0;
             for (int len = 0; len < fileLength;)
             {
 
@@ -2030,7 +1988,7 @@ namespace VelvoVo
 
                 //Reurest SPI Flash
 
-                byteSendData[4] = 0xD1; //Update-SPIFLASH
+                byteSendData[4] = (byte)LDROM_CMD.CMD_UPDATE_SPIFLASH;
 
 
                 // The destination offset is the running file position: 0, 44, 88, …. The third
@@ -2204,8 +2162,7 @@ namespace VelvoVo
             // binFileLength of 0 or less sends nothing; the device is only opened and closed.
             int result = (int)ErrorCode.Success;
 
-            IntPtr hidHandle = IntPtr.Zero;
-            hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
+            IntPtr hidHandle = HID_Basic.openMyDevice_Read(vid, pid, 0, 0, 1);
             if (hidHandle == IntPtr.Zero)
             {
                 return (int)ErrorCode.OpenDeviceFail;
@@ -2217,7 +2174,7 @@ namespace VelvoVo
 
             
             byteSendData[0] = 0x02;
-            byteSendData[4] = 0xD0;
+            byteSendData[4] = (byte)LDROM_CMD.CMD_ERASE_SPIFLASH;
 
             // i steps by 0x10000. Bytes 0 and 4 are set once above and reused by every request;
             // only the offset bytes change.
