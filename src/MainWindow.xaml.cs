@@ -265,11 +265,11 @@ namespace VelvoVo
             int CheckBinVersion = Array.IndexOf(pargs, "-v");
             int ForceUpdate = Array.IndexOf(pargs, "-f");
             int MS7C35 = Array.IndexOf(pargs, "-7c35");
-            MB_ForceUpdate = Array.IndexOf(pargs, "-force") > -1 ? true : false;
+            MB_ForceUpdate = Array.IndexOf(pargs, "-force") > -1;
             // The window is shown only when none of -v, -f and -7c35 is present; -force alone
             // still opens it. Hidden runs never wait for a click and end with Environment.Exit
             // below.
-            bool bShowUI = (CheckBinVersion == (-1) && ForceUpdate == (-1) && MS7C35 == (-1)) ? true : false;
+            bool bShowUI = CheckBinVersion == (-1) && ForceUpdate == (-1) && MS7C35 == (-1);
 
             if (!bShowUI)
                 this.Visibility = Visibility.Hidden;
@@ -300,7 +300,7 @@ namespace VelvoVo
 
                         // The first character of the baseboard Version string selects the PCB
                         // revision; only revision 2 of board 0x7C35 takes this path.
-                        if (MB_Model_hex == (ushort)(31797) && MB_PCBVersion.Substring(0, 1) == "2")  // 0x7C35, PCB2.0
+                        if (MB_Model_hex == 0x7C35 && MB_PCBVersion.Substring(0, 1) == "2")  // PCB2.0
                         {
                             logW.Log_Write("// MS7C35 - PCB " + MB_PCBVersion);
 
@@ -388,10 +388,9 @@ namespace VelvoVo
                             // the bin's OLED version is newer.
                             if (Updatable == (byte)Enum_Updatable.UpdateOLED || Updatable == (byte)Enum_Updatable.UpdateLEDAndOLED)
                             {
-                                int OLEDresult = 0;
                                 // A return value of 1 means success throughout; other values are
                                 // turned into log text by GetErrorString.
-                                OLEDresult = Nuvoton_FW_Update.Set_OLED_UpdateAPROM(Binfile_OLED, VID_MCU1, PID_MCU1);
+                                int OLEDresult = Nuvoton_FW_Update.Set_OLED_UpdateAPROM(Binfile_OLED, VID_MCU1, PID_MCU1);
 
                                 // The SPI-flash image is written only after the APROM image
                                 // succeeded, with pauses before and after, and its result
@@ -446,9 +445,8 @@ namespace VelvoVo
                                 // Each MCU gets the same LED image and is then told to jump from
                                 // the loader to the application. The results are only logged;
                                 // success is judged later by re-reading the versions.
-                                int LEDresult = 0;
                                 this.logW.Log_Write("// UpdateLED - Update MCU_1");
-                                LEDresult = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_MCU1, PID_MCU1);
+                                int LEDresult = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_MCU1, PID_MCU1);
                                 this.logW.Log_Write("// UpdateLED - " + Nuvoton_FW_Update.GetErrorString(LEDresult));
 
                                 LEDresult = Nuvoton_FW_Update.LDROM_GotoAPROM();
@@ -507,9 +505,9 @@ namespace VelvoVo
                         // shows "7C35".
                         if (MCU_1)
                         {
-                            if ((PID_MCU1 == (UInt16)0x0076)) //0x0076 (to PELRAVEL_SerialNumber_ProductID)
+                            if (PID_MCU1 == Nuvoton_FW_Update.PID_PELRAVEL_Common) //0x0076 (to PELRAVEL_SerialNumber_ProductID)
                                 TextBlock_Model_MCU1.Text = SerialNumberModel.ToString("X");
-                            else if ((PID_MCU1 == (UInt16)0x3F00)) //0x3F00 (to PELRAVEL_SerialNumber_ProductID)
+                            else if (PID_MCU1 == Nuvoton_FW_Update.PID_LDROM) //0x3F00 (to PELRAVEL_SerialNumber_ProductID)
                                 TextBlock_Model_MCU1.Text = "LDROM";
                             else
                                 TextBlock_Model_MCU1.Text = PID_MCU1.ToString("X");
@@ -526,9 +524,9 @@ namespace VelvoVo
                         if (MCU_2)
                         {
                             TextBlock_MCU2.Visibility = Visibility.Visible;
-                            if ((PID_MCU2 == (UInt16)0x7863)) //0x7863 (to PELRAVEL_SerialNumber_ProductID)
+                            if (PID_MCU2 == Nuvoton_FW_Update.PID_PELRAVEL_Common_2) //0x7863 (to PELRAVEL_SerialNumber_ProductID)
                                 TextBlock_Model_MCU2.Text = SerialNumberModel.ToString("X");
-                            else if ((PID_MCU2 == (UInt16)0x3F00)) //0x3F00 (to PELRAVEL_SerialNumber_ProductID)
+                            else if (PID_MCU2 == Nuvoton_FW_Update.PID_LDROM) //0x3F00 (to PELRAVEL_SerialNumber_ProductID)
                                 TextBlock_Model_MCU2.Text = "LDROM";
                             else
                                 TextBlock_Model_MCU2.Text = PID_MCU2.ToString("X");
@@ -582,7 +580,7 @@ namespace VelvoVo
                         if ((IsPassed_CheckModel &&
                              IsPassed_CheckConnect &&
                              IsPassed_CheckBinfile &&
-                             (IsPassed_CheckVersion || PID_MCU1 == (UInt16)0x3F00 || PID_MCU2 == (UInt16)0x3F00) == true) ||
+                             (IsPassed_CheckVersion || PID_MCU1 == Nuvoton_FW_Update.PID_LDROM || PID_MCU2 == Nuvoton_FW_Update.PID_LDROM)) ||
                              MB_ForceUpdate)
                         {
                             if (IsLED_Bin)
@@ -613,7 +611,7 @@ namespace VelvoVo
                             IsPassed_CheckBinfile = CheckBinfile();
                             IsPassed_CheckVersion = CheckVersion();
 
-                            if ((MB_Model_hex == (ushort)(31797) && MB_PCBVersion.Substring(0, 1) == "2") == true)  // 0x7C35, PCB2.0
+                            if (MB_Model_hex == 0x7C35 && MB_PCBVersion.Substring(0, 1) == "2")  // PCB2.0
                             {
                                 if (IsPassed_CheckModel && IsPassed_CheckConnect && IsPassed_CheckBinfile && IsPassed_CheckVersion)
                                 {
@@ -704,7 +702,7 @@ namespace VelvoVo
             CRegistry.SetKeyValue("", "Model_MB", MB_Model_hex.ToString("X").PadLeft(4, '0'), RegistryValueKind.String);
             // Model_FW uses the serial-number model for PID 0x0076 and the PID otherwise; values
             // are padded to four hex digits, e.g. PID 0x76 is written as "0076".
-            CRegistry.SetKeyValue("", "Model_FW", PID_MCU1 == (ushort)0x0076 ? SerialNumberModel.ToString("X").PadLeft(4, '0') : PID_MCU1.ToString("X").PadLeft(4, '0'), RegistryValueKind.String);
+            CRegistry.SetKeyValue("", "Model_FW", PID_MCU1 == Nuvoton_FW_Update.PID_PELRAVEL_Common ? SerialNumberModel.ToString("X").PadLeft(4, '0') : PID_MCU1.ToString("X").PadLeft(4, '0'), RegistryValueKind.String);
             CRegistry.SetKeyValue("", "PID", PID_MCU1.ToString("X").PadLeft(4, '0'), RegistryValueKind.String);
 
             // A special update forces "1"; otherwise Updatable is written only when a bin file
@@ -797,9 +795,9 @@ namespace VelvoVo
                 // Board 0x7B17 whose model string contains the tested board name is remapped to
                 // 0x1720; CheckBinfile and CheckUpdatable then compare that value with the bin
                 // model.
-                if (MB_Model_hex == (UInt16)0x7B17 && MB_Model.Contains("MPG Z390 GAMING EDGE AC"))
+                if (MB_Model_hex == 0x7B17 && MB_Model.Contains("MPG Z390 GAMING EDGE AC"))
                 {
-                    MB_Model_hex = (UInt16)0x1720;
+                    MB_Model_hex = 0x1720;
                 }
 
                 // The model number alone does not pass; only the manufacturer string decides.
@@ -850,9 +848,9 @@ namespace VelvoVo
             {
                 // Each scan starts with no MCU, so an earlier scan's result does not carry over.
                 MCU_1 = MCU_2 = false;
-                VID_3F00_Count = HID_Basic.IsDeviceConnect_Number(0x0416, 0x3F00, 0, 0);
-                VID_0076_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x0076, 0, 0);
-                VID_7863_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, 0x7863, 0, 0);
+                VID_3F00_Count = HID_Basic.IsDeviceConnect_Number(Nuvoton_FW_Update.VID_Nuvoton, Nuvoton_FW_Update.PID_LDROM, 0, 0);
+                VID_0076_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, Nuvoton_FW_Update.PID_PELRAVEL_Common, 0, 0);
+                VID_7863_Count = HID_Basic.IsDeviceConnect_Number(0x0DD8, Nuvoton_FW_Update.PID_PELRAVEL_Common_2, 0, 0);
 
                 //安全開機狀態下
                 foreach (ushort SafeBoot in Nuvoton_FW_Update.List_Support_1)
@@ -891,13 +889,13 @@ namespace VelvoVo
                     MCU_1 = true;
                     if (VID_3F00_Count == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
-                        VID_MCU1 = 0x0416;
-                        PID_MCU1 = 0x3F00;
+                        VID_MCU1 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_LDROM;
                     }
                     else if (VID_0076_Count == 1 && (VID_3F00_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
-                        PID_MCU1 = 0x0076;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_PELRAVEL_Common;
                     }
                     else if (VID_PELRAVEL_Count == 1 && (VID_3F00_Count + VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count1 == 0))
                     {
@@ -917,45 +915,45 @@ namespace VelvoVo
                     MCU_1 = MCU_2 = true;
                     if (VID_3F00_Count == 2 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
-                        VID_MCU1 = 0x0416;
-                        PID_MCU1 = 0x3F00;
-                        VID_MCU2 = 0x0416;
-                        PID_MCU2 = 0x3F00;
+                        VID_MCU1 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_LDROM;
+                        VID_MCU2 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU2 = Nuvoton_FW_Update.PID_LDROM;
                     }
                     else if (VID_3F00_Count == 1 && VID_0076_Count == 1 && (VID_7863_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
-                        PID_MCU1 = 0x0076;
-                        VID_MCU2 = 0x0416;
-                        PID_MCU2 = 0x3F00;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_PELRAVEL_Common;
+                        VID_MCU2 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU2 = Nuvoton_FW_Update.PID_LDROM;
                     }
                     else if (VID_3F00_Count == 1 && VID_7863_Count == 1 && (VID_0076_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
-                        VID_MCU1 = 0x0416;
-                        PID_MCU1 = 0x3F00;
+                        VID_MCU1 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_LDROM;
                         VID_MCU2 = 0x0DD8;
-                        PID_MCU2 = 0x7863;
+                        PID_MCU2 = Nuvoton_FW_Update.PID_PELRAVEL_Common_2;
                     }
                     else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x1452;
                         PID_MCU1 = MS_PID;
-                        VID_MCU2 = 0x0416;
-                        PID_MCU2 = 0x3F00;
+                        VID_MCU2 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU2 = Nuvoton_FW_Update.PID_LDROM;
                     }
                     else if (VID_3F00_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_0076_Count + VID_7863_Count + VID_PELRAVEL_Count == 0))
                     {
-                        VID_MCU1 = 0x0416;
-                        PID_MCU1 = 0x3F00;
+                        VID_MCU1 = Nuvoton_FW_Update.VID_Nuvoton;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_LDROM;
                         VID_MCU2 = 0x0DD8;
                         PID_MCU2 = Nuvoton_FW_Update.Dict_PID[MS_PID];
                     }
                     else if (VID_0076_Count == 1 && VID_7863_Count == 1 && (VID_3F00_Count + VID_PELRAVEL_Count + VID_PELRAVEL_Count1 == 0))
                     {
                         VID_MCU1 = 0x0DD8;
-                        PID_MCU1 = 0x0076;
+                        PID_MCU1 = Nuvoton_FW_Update.PID_PELRAVEL_Common;
                         VID_MCU2 = 0x0DD8;
-                        PID_MCU2 = 0x7863;
+                        PID_MCU2 = Nuvoton_FW_Update.PID_PELRAVEL_Common_2;
                     }
                     else if (VID_PELRAVEL_Count == 1 && VID_PELRAVEL_Count1 == 1 && (VID_3F00_Count + VID_0076_Count + VID_7863_Count == 0))
                     {
@@ -975,18 +973,17 @@ namespace VelvoVo
                     // For PID 0x0076 the board model is the first four hex characters of the HID
                     // serial string, e.g. a serial beginning "7C35" gives 0x7C35. The byte buffer
                     // is decoded with the system code page and its NUL padding removed.
-                    if ((PID_MCU1 == (UInt16)0x0076)) //0x0076
+                    if (PID_MCU1 == Nuvoton_FW_Update.PID_PELRAVEL_Common) //0x0076
                     {
-                        IntPtr MyDev;
                         byte[] SerialNumber = new byte[64];
-                        MyDev = HID_Basic.openMyDevice(0x0DD8, 0x0076, 0, 0, 1);
-                        HID_Basic.GetSerialNumberString(MyDev, SerialNumber, Convert.ToUInt64(64));
+                        IntPtr MyDev = HID_Basic.openMyDevice(0x0DD8, Nuvoton_FW_Update.PID_PELRAVEL_Common, 0, 0, 1);
+                        HID_Basic.GetSerialNumberString(MyDev, SerialNumber, 64);
                         SerialNumberString = Encoding.Default.GetString(SerialNumber).Replace("\0", "");
                         SerialNumberModel = Convert.ToUInt16(SerialNumberString.Substring(0, 4), 16);
                         logW.Log_Write("// CheckConnect - MCU1 : APROM Connected: " + SerialNumberModel.ToString("X"));
                         HID_Basic.CloseDevice(MyDev);
                     }
-                    else if ((PID_MCU1 == (UInt16)0x3F00)) //0x3F00) 
+                    else if (PID_MCU1 == Nuvoton_FW_Update.PID_LDROM) //0x3F00
                     {
                         logW.Log_Write("// CheckConnect - MCU1 : LDROM Connected.");
                     }
@@ -1000,12 +997,11 @@ namespace VelvoVo
                 {
                     // The second 0x7863 device must report the same serial-number model as MCU 1;
                     // otherwise both MCUs are dropped and the scan counts as failed.
-                    if ((PID_MCU2 == (UInt16)0x7863)) //0x7863
+                    if (PID_MCU2 == Nuvoton_FW_Update.PID_PELRAVEL_Common_2) //0x7863
                     {
-                        IntPtr MyDev;
                         byte[] SerialNumber = new byte[64];
-                        MyDev = HID_Basic.openMyDevice(0x0DD8, PID_MCU2, 0, 0, 1);
-                        HID_Basic.GetSerialNumberString(MyDev, SerialNumber, Convert.ToUInt64(64));
+                        IntPtr MyDev = HID_Basic.openMyDevice(0x0DD8, PID_MCU2, 0, 0, 1);
+                        HID_Basic.GetSerialNumberString(MyDev, SerialNumber, 64);
 
                         UInt16 SerialNumberModel_2 = Convert.ToUInt16(Encoding.Default.GetString(SerialNumber).Replace("\0", "").Substring(0, 4), 16);
                         if (SerialNumberModel_2 != SerialNumberModel)
@@ -1019,7 +1015,7 @@ namespace VelvoVo
                         }
                         HID_Basic.CloseDevice(MyDev);
                     }
-                    else if ((PID_MCU2 == (UInt16)0x3F00)) //0x3F00) 
+                    else if (PID_MCU2 == Nuvoton_FW_Update.PID_LDROM) //0x3F00
                     {
                         logW.Log_Write("// CheckConnect - MCU2 : LDROM Connected.");
                     }
@@ -1048,7 +1044,7 @@ namespace VelvoVo
 
                         logW.Log_Write("// CheckConnect - Create HW Reset file");
                         JT1CreateOK = JT1FileCreate();
-                        if (JT1CreateOK == true)
+                        if (JT1CreateOK)
                         {
                             logW.Log_Write("// CheckConnect - Turn off LED switch");
                             JT1Toucher("/off");
@@ -1087,29 +1083,28 @@ namespace VelvoVo
             #endregion
 
             #region 檢查 OLED
-            // MCU 1's PID decides the OLED type and the special-board flags; the case labels are
-            // decimal, e.g. 31504 is 0x7B10.
+            // MCU 1's PID decides the OLED type and the special-board flags.
             switch (PID_MCU1)
             {
-                case 31504: //0x7B10
-                case 31796: //0x7C34
+                case Nuvoton_FW_Update.PID_7B10:
+                case 0x7C34:
                     IsOLED = true;
                     break;
 
-                case 31856: //0x7C70
-                case 32003: //0x7D03
+                case 0x7C70:
+                case 0x7D03:
                     IsOLED = IsOLED_SPIFLASH = true;
                     break;
 
-                case 31511: //0x7B17
+                case 0x7B17:
                     Is7B17 = true;
                     break;
 
-                case 05920: //0x1720
+                case 0x1720:
                     Is1720 = true;
                     break;
 
-                case 47398: //0xB926
+                case 0xB926:
                     IsB926 = true;
                     break;
             }
@@ -1192,9 +1187,9 @@ namespace VelvoVo
 
                 if (IsB926)
                 {
-                    if (MB_Model_hex == (UInt16)0xB926 || MB_Model_hex == (UInt16)0xB929)
+                    if (MB_Model_hex == 0xB926 || MB_Model_hex == 0xB929)
                     {
-                        if (PID_BIN == (UInt16)0xB926 || PID_BIN == (UInt16)0xB929)
+                        if (PID_BIN == 0xB926 || PID_BIN == 0xB929)
                         {
                             logW.Log_Write("// CheckBinfile - B926 rule.");
                             IsLED_Bin = true;
@@ -1206,7 +1201,7 @@ namespace VelvoVo
                 // logged, and IsLED_Bin is unchanged. PCB 1 expects a first digit below A and PCB
                 // 2 a first digit from A to F, and on PCB 2 a second digit of 0 or 1 is logged as
                 // unsupported. For example, "A1" on PCB 2 logs only the A1 message.
-                if (MB_Model_hex == (ushort)(31797)) // 0x7C35
+                if (MB_Model_hex == 0x7C35)
                 {
                     if (MB_PCBVersion.Substring(0, 1) == "1")
                     {
@@ -1283,7 +1278,7 @@ namespace VelvoVo
 
             // IsOLED_SPIFLASH == IsOLED_SPIFLASH_Bin holds both when no SPI-flash image is needed
             // and none was loaded, and when one is needed and was loaded.
-            if ((IsLED_Bin == true) ||
+            if (IsLED_Bin ||
                 (IsOLED && IsOLED_Bin &&
                 IsOLED_SPIFLASH == IsOLED_SPIFLASH_Bin))
             {
@@ -1293,7 +1288,7 @@ namespace VelvoVo
             {
                 logW.Log_Write("// CheckBinfile - fail.");
             }
-            return (IsLED_Bin == true) || IsOLED && IsOLED_Bin &&
+            return IsLED_Bin || IsOLED && IsOLED_Bin &&
                         IsOLED_SPIFLASH == IsOLED_SPIFLASH_Bin;
         }
         /// <summary>
@@ -1350,7 +1345,7 @@ namespace VelvoVo
                     // the method fails below.
                     if (MCU_1)
                     {
-                        if ((PID_MCU1 != (UInt16)(0x3F00)))   //0x3F00
+                        if (PID_MCU1 != Nuvoton_FW_Update.PID_LDROM)   //0x3F00
                         {
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref highVer, ref lowVer, VID_MCU1, PID_MCU1);
@@ -1372,7 +1367,7 @@ namespace VelvoVo
                     }
                     if (MCU_2)
                     {
-                        if ((PID_MCU2 != (UInt16)(0x3F00)))   //0x3F00
+                        if (PID_MCU2 != Nuvoton_FW_Update.PID_LDROM)   //0x3F00
                         {
                             lowVer = highVer = 0x00;
                             result = Nuvoton_FW_Update.APROM_Get_FwVersion_APROM(ref highVer, ref lowVer, VID_MCU2, PID_MCU2);
@@ -1401,8 +1396,8 @@ namespace VelvoVo
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(result));
                     return false;
                 }
-                else if ((PID_MCU1 == (UInt16)(0x3F00)) ||  //0x3F00)
-                        (PID_MCU2 == (UInt16)(0x3F00)))  //0x3F00)
+                else if (PID_MCU1 == Nuvoton_FW_Update.PID_LDROM ||  //0x3F00
+                        PID_MCU2 == Nuvoton_FW_Update.PID_LDROM)  //0x3F00
                 {
                     logW.Log_Write("// CheckVersion - " + Nuvoton_FW_Update.GetErrorString(0));
                     return false;
@@ -1445,7 +1440,7 @@ namespace VelvoVo
             }
             else
             {
-                if (PID_MCU1 == (UInt16)(0x76) && MB_Model_hex == SerialNumberModel && MB_Model_hex == PID_BIN)  //PELRAVEL_SerialNumber_ProductID 
+                if (PID_MCU1 == Nuvoton_FW_Update.PID_PELRAVEL_Common && MB_Model_hex == SerialNumberModel && MB_Model_hex == PID_BIN)  //PELRAVEL_SerialNumber_ProductID 
                 {
                     if (Convert.ToInt32(LEDVer_bin_APROM, 16) > Convert.ToInt32(LEDVer_FW_APROM_1, 16))
                     {
@@ -1454,7 +1449,7 @@ namespace VelvoVo
                 }
                 else if (IsB926)
                 {
-                    if (MB_Model_hex == (UInt16)0xB926 || MB_Model_hex == (UInt16)0xB929)
+                    if (MB_Model_hex == 0xB926 || MB_Model_hex == 0xB929)
                     {
                         if (Convert.ToInt32(LEDVer_bin_APROM, 16) > Convert.ToInt32(LEDVer_FW_APROM_1, 16))
                         {
@@ -1476,7 +1471,7 @@ namespace VelvoVo
                         Updatable = (byte)Enum_Updatable.UpdateLED;
                     }
                 }
-                else if (PID_MCU2 == (UInt16)(0x7863) && MB_Model_hex == SerialNumberModel && MB_Model_hex == PID_BIN)  //PELRAVEL_SerialNumber_ProductID 
+                else if (PID_MCU2 == Nuvoton_FW_Update.PID_PELRAVEL_Common_2 && MB_Model_hex == SerialNumberModel && MB_Model_hex == PID_BIN)  //PELRAVEL_SerialNumber_ProductID 
                 {
                     if (Convert.ToInt32(LEDVer_bin_APROM, 16) > Convert.ToInt32(LEDVer_FW_APROM_2, 16))
                     {
@@ -1496,12 +1491,12 @@ namespace VelvoVo
             // These board rules assign rather than add, so any OLED bit is dropped. For 0x1720 the
             // LED is marked for flashing whatever the versions; for 0x7E56 it happens for the
             // listed firmware versions.
-            if (Is7B17 && MB_Model_hex == (UInt16)0x1720 && PID_BIN == (UInt16)0x1720) // z390 gaming edge ac = 0x7B17 (安全開機下)
+            if (Is7B17 && MB_Model_hex == 0x1720 && PID_BIN == 0x1720) // z390 gaming edge ac = 0x7B17 (安全開機下)
             {
                 Updatable = (byte)Enum_Updatable.UpdateLED;
             }
 
-            if (MB_Model_hex == (UInt16)0x7E56) // 0x7E56
+            if (MB_Model_hex == 0x7E56)
             {
                 string LED_Version = LEDVer_FW_APROM_1.ToUpper();
 
@@ -1719,12 +1714,10 @@ namespace VelvoVo
         /// </summary>
         public void LEDFWUpdate_Monitor(object sender, DoWorkEventArgs e)
         {
-            int result = 0;
-
             // Progress reaches the bar through FWUpdateEventHandler while this call runs. The
             // write's result is kept apart, so a failed write is shown here and only a later
             // failure at the end.
-            result = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_Target, PID_Target);
+            int result = Nuvoton_FW_Update.UpdateAPROM(Binfile_LED, VID_Target, PID_Target);
             int APROMresult = result;
             Dispatcher.BeginInvoke((Action)(() =>
             {
